@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace ServiceCore {
+    [DataContract]
+    public class wrap_Login {
+        [DataMember]
+        public string Login;
+        [DataMember]
+        public string Pass;
+    }
+}
