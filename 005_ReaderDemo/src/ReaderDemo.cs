@@ -136,7 +136,7 @@ namespace ReaderDemo
 		public override void ReconnectReader()
 		{
 			OnLog("Reconnect");
-			RunState = RunStates.Stop;
+			RunState = RunStates.Stopped;
 		}
 
 		private class postread

@@ -10,8 +10,8 @@ namespace FlowBlockTagsOnline
     {
         private int BlockIndex;
         private ISettingsHolder settings;
-        private static readonly HashSet<DataBlock> fmtonly = new HashSet<DataBlock>() { DataBlock.datetimeparam, DataBlock.doubleparam, DataBlock.intparam,
-                                                                                      DataBlock.objectparam, DataBlock.strparam, DataBlock.boolparam};
+        private static readonly HashSet<DataBlock> fmtonly = new HashSet<DataBlock>() { DataBlock.SrcDate, DataBlock.SrcDbl, DataBlock.SrcInt,
+                                                                                      DataBlock.SrcObj, DataBlock.SrcStr, DataBlock.SrcBool};
         private Func<string, bool> lic;
         private string[] template;
         private string[] formats;
@@ -189,7 +189,7 @@ namespace FlowBlockTagsOnline
                 // Enum.Parse is case-sensitive. An unknown name throws, and the catch turns that
                 // into a literal.
                 var d = (DataBlock)System.Enum.Parse(typeof(DataBlock), x);
-                if (d == DataBlock.CurrentTime)
+                if (d == DataBlock.Date)
                 {
                     if (fmt == "")
                         fmt = "yyyy.MM.dd HH:mm:ss";
@@ -230,7 +230,7 @@ namespace FlowBlockTagsOnline
                         case DataBlock.Antenna:
                             FromValueFill(i, read.AntennaPort.ToString());
                             break;
-                        case DataBlock.CurrentTime:
+                        case DataBlock.Date:
                             FromValueFill(i, read.DateRead.ToString());
                             break;
                         case DataBlock.EPC:
@@ -248,22 +248,22 @@ namespace FlowBlockTagsOnline
                         case DataBlock.AntName:
                             FromValueFill(i, read.reader.AntName(read.AntennaPort));
                             break;
-                        case DataBlock.datetimeparam:
+                        case DataBlock.SrcDate:
                             FromSourceFill(read, i, read.dateSource);
                             break;
-                        case DataBlock.doubleparam:
+                        case DataBlock.SrcDbl:
                             FromSourceFill(read, i, read.dblSource);
                             break;
-                        case DataBlock.intparam:
+                        case DataBlock.SrcInt:
                             FromSourceFill(read, i, read.intSource);
                             break;
-                        case DataBlock.objectparam:
+                        case DataBlock.SrcObj:
                             FromSourceFill(read, i, read.objectSource);
                             break;
-                        case DataBlock.strparam:
+                        case DataBlock.SrcStr:
                             FromSourceFill(read, i, read.stringSource);
                             break;
-                        case DataBlock.boolparam:
+                        case DataBlock.SrcBool:
                             FromSourceFill(read, i, read.boolSource);
                             break;
 

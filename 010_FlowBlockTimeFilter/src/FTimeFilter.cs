@@ -311,7 +311,7 @@ namespace FlowBlockTimeFilter
         public override void InPortsFill()
         {
             base.InPortsFill();
-            InPorts.SetValue(new Action<List<TagReadInfo>>(OnInput), 0);
+            InPorts[0] = new Action<List<TagReadInfo>>(OnInput);
         }
 
         public override void OnOtherDelete(IFlowBlock block)

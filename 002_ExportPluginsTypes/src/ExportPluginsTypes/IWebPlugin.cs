@@ -7,6 +7,19 @@ namespace ExportPluginsTypes
         Started,
         Stopped,
         Reconnection,
+        Connected,
+        Connecting,
+        Disconnected,
+        Error,
+        LinkError,
+        Dead,
+        Failed,
+        RebootDevice,
+        HardwareError,
+        // A running reader is Connected under every name, so the restore loop leaves it alone.
+        Runned = Connected,
+        Begin = Connected,
+        Running = Connected,
     }
 
     public interface IWebPlugin
@@ -19,6 +32,13 @@ namespace ExportPluginsTypes
         Dictionary<string, string> ExecProc(string CmdName, Dictionary<string, string> p);
         string jsPart();
         string cssPart();
+    }
+
+    /// <summary>
+    /// A web plugin that only supplies a configuration page.
+    /// </summary>
+    public interface IConfigPagePlugin : IWebPlugin
+    {
     }
 
 }

@@ -118,5 +118,10 @@ namespace FlowBlockFileLog
         {
             
         }
+
+        public override Dictionary<string, string> ExecProc(string cmdName, Dictionary<string, string> p)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

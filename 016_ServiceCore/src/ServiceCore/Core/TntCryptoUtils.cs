@@ -3,7 +3,6 @@ using System.Text;
 using System.Drawing.Imaging;
 using System.ServiceModel.Web;
 using System.Security.Cryptography;
-using ExportPluginsTypes.Utils;
 
 namespace ServiceCore.Core
 {

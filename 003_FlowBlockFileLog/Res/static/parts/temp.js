@@ -1,0 +1,1 @@
+plugins['FileLog'] = { main: '{{{maintemplate}}}' };

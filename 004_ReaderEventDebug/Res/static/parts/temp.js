@@ -1,0 +1,1 @@
+plugins['EventDebug'] = { main: '{{{maintemplate}}}' };

@@ -1,0 +1,1 @@
+plugins['Demo'] = { main: '{{{maintemplate}}}' };

@@ -1,0 +1,1 @@
+plugins['MaskFilter'] = { main: '{{{maintemplate}}}' };

@@ -1,0 +1,1 @@
+plugins['WebPostExport'] = { main: '{{{maintemplate}}}' };

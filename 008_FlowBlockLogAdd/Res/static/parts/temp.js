@@ -1,0 +1,1 @@
+plugins['LogAdd'] = { main: '{{{maintemplate}}}' };

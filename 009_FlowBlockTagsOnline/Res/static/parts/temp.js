@@ -1,0 +1,1 @@
+plugins['TagsOnline'] = { main: '{{{maintemplate}}}' };

@@ -1,0 +1,1 @@
+plugins['TimeFilter'] = { main: '{{{maintemplate}}}' };

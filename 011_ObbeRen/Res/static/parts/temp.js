@@ -1,0 +1,1 @@
+plugins['ObbeRen'] = { main: '{{{maintemplate}}}' };

@@ -1,0 +1,1 @@
+plugins['ClouCL7206C2'] = { main: '{{{maintemplate}}}' };

@@ -1,0 +1,1 @@
+plugins['impinj220'] = { main: '{{{maintemplate}}}' };

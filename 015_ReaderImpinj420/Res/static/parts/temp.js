@@ -1,0 +1,1 @@
+plugins['impinj420'] = { main: '{{{maintemplate}}}' };

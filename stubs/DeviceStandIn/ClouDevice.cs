@@ -1,0 +1,11 @@
+namespace DeviceStandIn
+{
+    // Stand-in for the Clou device: filled in with its reader's work.
+    public static class ClouDevice
+    {
+        public static void Run(string[] args)
+        {
+            throw new System.NotImplementedException("Clou device");
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace DeviceStandIn
+{
+    // Stand-in for the ObbeRen device: filled in with its reader's work.
+    public static class ObbeRenDevice
+    {
+        public static void Run(string[] args)
+        {
+            throw new System.NotImplementedException("ObbeRen device");
+        }
+    }
+}
