@@ -457,7 +457,7 @@ namespace ReaderImpinj220
 
                 TagReadInfo r = new TagReadInfo {
                     DateRead = RecDate,
-                    AntennaPort = aport,
+                    AntennaPort = aport + 1,
                     ReaderBlockId = this.BlockIndex,
                     Rssi = t.PeakRssiInDbm,
                     Epc = t.Epc.ToHexString().ToUpper(),
@@ -496,7 +496,7 @@ namespace ReaderImpinj220
 
                 TagReadInfo r = new TagReadInfo {
                     DateRead = RecDate,
-                    AntennaPort = aport,
+                    AntennaPort = aport + 1,
                     ReaderBlockId = this.BlockIndex,
                     Rssi = t.PeakRssiInDbm,
                     Epc = t.Epc.ToHexString().ToUpper(),

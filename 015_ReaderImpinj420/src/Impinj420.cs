@@ -241,6 +241,7 @@ namespace ReaderImpinj420
                 rs.ReaderMode = sets.Get<ReaderMode>("ReaderMode", ReaderMode.AutoSetDenseReader);
                 rs.Report.IncludeAntennaPortNumber = true;
                 rs.Report.IncludeSeenCount = true;
+                rs.Report.IncludePeakRssi = true;
 
                 IsFastID = sets.Get<bool>("UseFastID", false);
                 rs.Report.IncludeFastId = IsFastID;
@@ -511,7 +512,7 @@ namespace ReaderImpinj420
                         TagReadInfo rtag = new TagReadInfo
                         {
                             DateRead = dtr,
-                            AntennaPort = InAnt,
+                            AntennaPort = InAnt + 1,
                             ReaderBlockId = BlockIndex,
                             Rssi = tag.PeakRssiInDbm,
                             Epc = tag.Epc.ToHexString().ToUpper(),
@@ -552,7 +553,7 @@ namespace ReaderImpinj420
                         TagReadInfo rtag = new TagReadInfo
                         {
                             DateRead = dtr,
-                            AntennaPort = InAnt,
+                            AntennaPort = InAnt + 1,
                             ReaderBlockId = BlockIndex,
                             Rssi = tag.PeakRssiInDbm,
                             Epc = tag.Epc.ToHexString().ToUpper(),
