@@ -80,8 +80,9 @@ namespace DeviceStandIn
             {
                 var rd = new StreamReader(c.GetStream(), Encoding.UTF8);
                 string line;
+                // The reply goes out before anything the command starts sends (STARTED after OK).
                 while ((line = rd.ReadLine()) != null)
-                    s.Send(s.Command(line));
+                    lock (s.w) s.Send(s.Command(line));
             }
             catch (Exception) { }
             s.closed = true;

@@ -119,7 +119,7 @@ namespace Impinj.Tests
             Assert.Equal("Antenna 2", reader.AntName(t.AntennaPort));
             Assert.Equal(-61.5, t.Rssi);
             Assert.Equal(RunStates.Connected, reader.Status());
-            Assert.Equal(0, SinkBlock.Got.Count);
+            Assert.Empty(SinkBlock.Got);
         }
 
         [Fact]
