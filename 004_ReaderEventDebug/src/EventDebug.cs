@@ -143,7 +143,7 @@ namespace ReaderEventDebug
                     ExportPluginsTypes.TagReadInfo t = new ExportPluginsTypes.TagReadInfo()
                     {
                         DateRead = DateTime.Now,
-                        AntennaPort = i,
+                        AntennaPort = i + 1,
                         ReaderBlockId = BlockIndex,
                         Rssi = double.NaN,
                         Epc = tag.EPC,

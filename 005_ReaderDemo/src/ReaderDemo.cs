@@ -112,7 +112,7 @@ namespace ReaderDemo
 				{
 					TagReadInfo info = new TagReadInfo();
 					info.DateRead = DateTime.Now;
-					info.AntennaPort = port;//current port
+					info.AntennaPort = port + 1;//current port: output 0 is antenna 1
 					info.ReaderBlockId = BlockIndex;
 					// A simulated read has no signal strength, so RSSI is NaN and each command
 					// counts as one read.

@@ -110,7 +110,7 @@ namespace FlowBlockMaskFilter
         public override void Init(ISettingsHolder settings, Func<string,bool> licCheck, IFlowBlockController controller)
         {
             lic = licCheck;
-            if(!lic("LogAdd")) 
+            if(!lic("MaskFilter")) 
                 return;
 
             SettingsArray arr = settings.GetArr("Masks");

@@ -108,9 +108,9 @@ namespace FlowBlockTagsOnline
         long currID = 0;
         /// <summary>
         /// Splits the template into parallel arrays, template and formats, with one entry per
-        /// literal or placeholder. For "EPC=%EPC% at %CurrentTime:HH:mm%" the result is template
-        /// ["EPC=", "EPC", " at ", "CurrentTime", ""], formats ["", "", "", "HH:mm", ""] and
-        /// dataPos EPC-&gt;[1], CurrentTime-&gt;[3].
+        /// literal or placeholder. For "EPC=%EPC% at %Date:HH:mm%" the result is template
+        /// ["EPC=", "EPC", " at ", "Date", ""], formats ["", "", "", "HH:mm", ""] and
+        /// dataPos EPC-&gt;[1], Date-&gt;[3].
         /// </summary>
         private void ParseTemplate(string Template)
         {
@@ -177,7 +177,7 @@ namespace FlowBlockTagsOnline
             fmt = "";
             try
             {
-                // Only the first colon splits name from format, so "CurrentTime:HH:mm" gives the
+                // Only the first colon splits name from format, so "Date:HH:mm" gives the
                 // format "HH:mm".
                 var p = @dynamic.IndexOf(':');
                 var x = @dynamic;
@@ -231,13 +231,17 @@ namespace FlowBlockTagsOnline
                             FromValueFill(i, read.AntennaPort.ToString());
                             break;
                         case DataBlock.Date:
-                            FromValueFill(i, read.DateRead.ToString());
+                            foreach (var p in dataPos[i])
+                                this.template[p] = read.DateRead.ToString(formats[p]);
                             break;
                         case DataBlock.EPC:
                             FromValueFill(i, read.Epc);
                             break;
                         case DataBlock.TID:
                             FromValueFill(i, read.Tid);
+                            break;
+                        case DataBlock.ReadCount:
+                            FromValueFill(i, read.ReadCount.ToString());
                             break;
                         case DataBlock.Rssi:
                             FromValueFill(i, read.Rssi.ToString());

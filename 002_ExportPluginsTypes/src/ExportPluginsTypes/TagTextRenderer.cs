@@ -150,9 +150,7 @@ namespace ExportPluginsTypes
                     switch (t)
                     {
                         case DataBlock.Antenna    : FromValueFill(t, read.AntennaPort.ToString()); break;
-                        // Date is rendered with the default ToString, so the parsed date format is
-                        // not applied here.
-                        case DataBlock.Date       : FromValueFill(t, read.DateRead.ToString());    break;
+                        case DataBlock.Date       : FromFormatFill(t, read.DateRead);              break;
                         case DataBlock.EPC        : FromValueFill(t, read.Epc);                    break;
                         case DataBlock.TID        : FromValueFill(t, read.Tid);                    break;
                         case DataBlock.Rssi       : FromValueFill(t, read.Rssi.ToString());        break;
@@ -175,6 +173,15 @@ namespace ExportPluginsTypes
         {
             foreach (var i in dataPos[temp])
                 template[i] = val;
+        }
+
+        /// <summary>
+        /// Each field gets the value in its own format, e.g. %Date:HH:mm% beside %Date%.
+        /// </summary>
+        private void FromFormatFill(DataBlock temp, IFormattable val)
+        {
+            foreach (var i in dataPos[temp])
+                template[i] = val.ToString(formats[i], null);
         }
 
         /// <summary>
