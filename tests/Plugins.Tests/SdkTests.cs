@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using BRIVONEX.AsyncData;
+using BRIVONEX.Settings;
+using ExportPluginsTypes;
+using ReaderDemo;
+using Xunit;
+
+namespace Plugins.Tests
+{
+    public class SdkTests : InTempDir
+    {
+        [Fact]
+        public void TagTextRendererFillsEachFieldInItsFormat()
+        {
+            var reader = new FDemo().CreateReader(7);
+            reader.Init(Cfg("Name", "R7", "AntennaName2", "Door"), Lic(), null);
+            var read = new TagReadInfo { Epc = "E1", AntennaPort = 2, ReadCount = 3, DateRead = new DateTime(2020, 1, 2, 3, 4, 5), reader = reader, stringSource = new Dictionary<string, string> { { "k", "v" } } };
+            var r = new TagTextRenderer("%EPC% %Date% %Date:HH:mm% %Antenna%=%AntName% %ReaderName% %ReadCount% %SrcStr:k% %SrcInt:k% %SrcStr% %Bogus%");
+            Assert.Equal("E1 2020.01.02 03:04:05 03:04 2=Door R7 3 v нет данных %SrcStr% %Bogus%", r.Process(read));
+        }
+
+        [Fact]
+        public void SettingsSavedToFileReloadWithSubAndArrayKeys()
+        {
+            var file = Path.Combine(Dir, "config.xml");
+            var h = new SettingsHolder(l => { }, new FileSettings(file));
+            h.Set("Address", "http://127.0.0.1:8000/");
+            h.GetSub("EventsFlow").Set("On", true);
+            h.GetSub("EventsFlow").GetArr("Lines").AddNew().Set("fromblock", 3);
+            h.Set("Bad", "x");
+            // A value that does not convert gives the default and keeps it.
+            Assert.Equal(7, h.Get("Bad", 7));
+            h.Update();
+
+            var again = new SettingsHolder(l => { }, new FileSettings(file));
+            Assert.Equal("http://127.0.0.1:8000/", again.Get("Address", ""));
+            Assert.True(again.Get("EventsFlow_On", false));
+            Assert.Equal("7", again.GetUnderlyingDictClone()["Bad"]);
+            var lines = again.GetSub("EventsFlow").GetArr("Lines");
+            Assert.Equal(1, lines.Count);
+            Assert.Equal(3, lines[0].Get("fromblock", -1));
+            Assert.Equal("0", again.Get("EventsFlow_Lines_0__DBID", ""));
+            Assert.Equal(new[] { 3 }, again.GetSub("EventsFlow").GetSimpleArr("Lines", "fromblock", -1));
+        }
+
+        [Fact]
+        public void AsyncPipeHandsItemsAcrossThreadsAndDropsOldestPastLimit()
+        {
+            var pipe = new AsyncPipe<string>(2);
+            var popped = Task.Run(() => pipe.Pop());
+            pipe.Push("a");
+            Assert.True(popped.Wait(3000));
+            Assert.Equal("a", popped.Result);
+            pipe.Push(null);
+            pipe.PushArray(new[] { "b", "c", "d" });
+            Assert.Equal(new[] { "c", "d" }, pipe.PopAll());
+            Assert.Empty(pipe.TryPopAll());
+            Assert.True(Task.Run(() => pipe.WaitForClear()).Wait(3000));
+            Assert.ThrowsAny<Exception>(() => new AsyncPipe<int>(0));
+        }
+
+        [Theory]
+        [InlineData("FlowBlockFileLog", "FileLog")]
+        [InlineData("ReaderEventDebug", "EventDebug")]
+        [InlineData("ReaderDemo", "Demo")]
+        [InlineData("FlowBlockMaskFilter", "MaskFilter")]
+        [InlineData("FlowBlockWebPostExport", "WebPostExport")]
+        [InlineData("FlowBlockLogAdd", "LogAdd")]
+        [InlineData("FlowBlockTagsOnline", "TagsOnline")]
+        [InlineData("FlowBlockTimeFilter", "TimeFilter")]
+        public void PluginDllCreatesFactoryWithItsName(string assembly, string name)
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "RfidService.sln")))
+                root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
+            var asm = Assembly.LoadFrom(Path.Combine(root, "bin", "plugins", assembly + ".dll"));
+            var type = asm.GetTypes().Single(t => typeof(IWebPlugin).IsAssignableFrom(t) && !t.IsAbstract);
+            var plugin = (IWebPlugin)Activator.CreateInstance(type);
+            Assert.Equal(name, plugin.PluginName());
+            Assert.StartsWith("plugins['" + name + "'] = { main: '<p>" + name + ":", plugin.jsPart());
+        }
+    }
+}
