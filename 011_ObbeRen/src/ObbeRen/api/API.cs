@@ -7,7 +7,12 @@ namespace ObbeRen.api
     {
         Epc = 00,
         EpcTid = 01,
-        EpcTidUser = 02
+        EpcTidUser = 02,
+        /// <summary>
+        /// The former name of Epc: plain inventory, EPC only.
+        /// </summary>
+        [System.Obsolete]
+        NormalInventory = Epc
     }
 
     /// <summary>

@@ -287,4 +287,209 @@ namespace ObbeRen.api
         }
         #endregion
     }
+    internal struct RfLinkCfg : IAnswerData
+    {
+        private bool ok;
+        private RfLink rfLink;
+
+        public bool Ok => ok;
+        public RfLink RfLink => rfLink;
+
+        #region IAnswerData
+        public bool IsFixedLen => true;
+
+        public int NeedLen => 2;
+
+        public bool FromFrameBytes(byte[] frameBytes)
+        {
+            if (frameBytes.Length != NeedLen)
+                return false;
+
+            // A status byte (0x01 means success), then the RfLink value.
+            ok = frameBytes[0] == 0x01;
+            rfLink = (RfLink)frameBytes[1];
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}: ok={1}, rfLink={2}", nameof(RfLinkCfg), ok, rfLink);
+        }
+        #endregion
+    }
+
+    internal struct EpcTidUserRead : IAnswerData
+    {
+        private bool ok;
+        private MultiReadMode mode;
+
+        public bool Ok => ok;
+        public MultiReadMode Mode => mode;
+
+        #region IAnswerData
+        public bool IsFixedLen => true;
+
+        public int NeedLen => 4;
+
+        public bool FromFrameBytes(byte[] frameBytes)
+        {
+            if (frameBytes.Length != NeedLen)
+                return false;
+
+            // A status byte, the mode, then the user-bank start word and word count, which are
+            // not kept.
+            ok = frameBytes[0] == 0x01;
+            mode = (MultiReadMode)frameBytes[1];
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}: ok={1}, mode={2}", nameof(EpcTidUserRead), ok, mode);
+        }
+        #endregion
+    }
+
+    internal struct FastId : IAnswerData
+    {
+        private bool ok;
+        private bool enabled;
+
+        public bool Ok => ok;
+        public bool Enabled => enabled;
+
+        #region IAnswerData
+        public bool IsFixedLen => true;
+
+        public int NeedLen => 2;
+
+        public bool FromFrameBytes(byte[] frameBytes)
+        {
+            if (frameBytes.Length != NeedLen)
+                return false;
+
+            // A status byte, then 0x01 when FastID is on.
+            ok = frameBytes[0] == 0x01;
+            enabled = frameBytes[1] == 0x01;
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}: ok={1}, enabled={2}", nameof(FastId), ok, enabled);
+        }
+        #endregion
+    }
+
+    internal struct AntennasSetup : IAnswerData
+    {
+        private byte[] enabledAntennas;
+
+        public byte[] EnabledAntennas => enabledAntennas;
+
+        #region IAnswerData
+        public bool IsFixedLen => true;
+
+        public int NeedLen => 1;
+
+        public bool FromFrameBytes(byte[] frameBytes)
+        {
+            if (frameBytes.Length != NeedLen)
+                return false;
+
+            // Bit n-1 of the mask is set for each enabled antenna n, so 0x05 gives antennas 1 and 3.
+            var ants = new List<byte>();
+            for (int i = 0; i < 8; i++)
+                if ((frameBytes[0] & (1 << i)) != 0)
+                    ants.Add((byte)(i + 1));
+            enabledAntennas = ants.ToArray();
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return "AntennasSetup: " + string.Join(",", enabledAntennas);
+        }
+        #endregion
+    }
+
+    internal struct ReadTagDataResult : IAnswerData
+    {
+        private bool ok;
+        private string data;
+
+        public bool Ok => ok;
+        public string Data => data;
+
+        #region IAnswerData
+        public bool IsFixedLen => false;
+
+        public int NeedLen => -1;
+
+        public bool FromFrameBytes(byte[] frameBytes)
+        {
+            if (frameBytes.Length < 1)
+                return false;
+
+            // A ReadTagErrFlag, then the words read, kept as hex with no dashes.
+            ok = (ReadTagErrFlag)frameBytes[0] == ReadTagErrFlag.OK;
+            data = frameBytes.Length > 1 ? BitConverter.ToString(frameBytes, 1).Replace("-", "") : "";
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}: ok={1}, data={2}", nameof(ReadTagDataResult), ok, data);
+        }
+        #endregion
+    }
+
+    /// <summary>
+    /// One tag report (Continuous_Tag_Search_Response) of a running inventory.
+    /// </summary>
+    internal struct SingleTag : IAnswerData
+    {
+        private byte antNo;
+        private double rssi;
+        private byte[] epcBytes;
+        private string epc;
+        private string tid;
+
+        public int AntNo => antNo;
+        public double Rssi => rssi;
+        public byte[] EpcBytes => epcBytes;
+        public string Epc => epc;
+        public string Tid => tid;
+        public bool HasTid => tid.Length > 0;
+
+        #region IAnswerData
+        public bool IsFixedLen => false;
+
+        public int NeedLen => -1;
+
+        public bool FromFrameBytes(byte[] frameBytes)
+        {
+            // Antenna (1 to 8), RSSI as a signed big-endian count of tenths of a dBm, the EPC
+            // length and EPC, then the TID length and TID (length 0 when no TID was read).
+            // Example: 01 FD 6F 02 AB CD 00 is antenna 1, -65.7 dBm, EPC "ABCD", no TID.
+            if (frameBytes.Length < 5)
+                return false;
+            int epcLen = frameBytes[3];
+            if (frameBytes.Length < 5 + epcLen || frameBytes.Length != 5 + epcLen + frameBytes[4 + epcLen])
+                return false;
+            antNo = frameBytes[0];
+            rssi = (short)((frameBytes[1] << 8) + frameBytes[2]) / 10.0;
+            epcBytes = new byte[epcLen];
+            Array.Copy(frameBytes, 4, epcBytes, 0, epcLen);
+            epc = BitConverter.ToString(epcBytes).Replace("-", "");
+            tid = frameBytes[4 + epcLen] > 0 ? BitConverter.ToString(frameBytes, 5 + epcLen).Replace("-", "") : "";
+            return true;
+        }
+
+        public override string ToString()
+        {
+            return string.Format("{0}: ant={1}, rssi={2}, epc={3}, tid={4}", nameof(SingleTag), antNo, rssi, epc, tid);
+        }
+        #endregion
+    }
 }

@@ -92,7 +92,7 @@ namespace ObbeRen.sdk
             return r.RfLink;
         }
 
-        public bool SetMultiMode(MultiReadMode readMode, byte userStartWordNo, byte userLenWord)
+        public bool SetMultiMode(MultiReadMode readMode, byte userStartWordNo = 0, byte userLenWord = 0)
         {
             SendCmd(Command.Set_To_Read_Epc_And_Tid_Or_Epc_And_Tid_Mode_At_The_Same_Time, new EpcTidUserReadParams(false, readMode, userStartWordNo, userLenWord));
             var r = ReadSingleResp<SimpleData>(Command.Set_To_Read_Epc_And_Tid_Or_Epc_And_Tid_Mode_At_The_Same_Time);
