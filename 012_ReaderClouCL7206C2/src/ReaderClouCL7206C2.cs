@@ -144,6 +144,11 @@ namespace ReaderClouCL7206C2
             return BlockIndex;
         }
 
+        public override Dictionary<string, string> ExecProc(string cmdName, Dictionary<string, string> p)
+        {
+            throw new NotSupportedException(cmdName);
+        }
+
 
         protected string conID
         {
@@ -178,7 +183,7 @@ namespace ReaderClouCL7206C2
       
   
         
-            for (int i = 1; i < MaxGpo; i++)
+            for (int i = 1; i <= MaxGpo; i++)
                 RFIDReader._ReaderConfig.SetReaderGPOState(conID, new Dictionary<eGPO, eGPOState>() { { (eGPO)i, eGPOState.Low } });
 
         }
@@ -411,8 +416,8 @@ namespace ReaderClouCL7206C2
                             foreach (var t in tagbuf)
                             {
                                 // Reads from antennas that have no output mapped are dropped.
-                                if (IsMappedOut(t.AntennaPort))
-                                    SendToOut(t.AntennaPort, t);
+                                if (IsMappedOut(t.AntennaPort - 1))
+                                    SendToOut(t.AntennaPort - 1, t);
                             }
                             FlushSend();
                         }
@@ -550,17 +555,17 @@ namespace ReaderClouCL7206C2
 
         protected string GetHexStringByByte(byte iParam)
         {
-            return MyHelper.MyString.ByteToString(iParam);
+            return RFIDReaderAPI.MyHelper.MyString.ByteToString(iParam);
         }
 
         protected string GetHexStringByUInt16(ushort iParam)
         {
-            return MyHelper.MyString.ByteToString(GetReverseU16(iParam));
+            return RFIDReaderAPI.MyHelper.MyString.ByteToString(GetReverseU16(iParam));
         }
 
         protected string GetHexStringByUInt32(UInt32 iParam)
         {
-            return MyHelper.MyString.ByteToString(GetReverseU32(iParam));
+            return RFIDReaderAPI.MyHelper.MyString.ByteToString(GetReverseU32(iParam));
         }
 
 
@@ -588,8 +593,8 @@ namespace ReaderClouCL7206C2
 
         public void OutPutTags(Tag_Model tag)
         {
-          // A tag seen on several antennas becomes one TagReadInfo per antenna. Antenna ports are
-          // 0-based here: ANT1 maps to 0.
+          // A tag seen on several antennas becomes one TagReadInfo per antenna. ANT1 goes to
+          // output 0, and its AntennaPort is 1.
           if (tag.ANT1_COUNT > 0)
               PutTag(tag,0);
           if (tag.ANT2_COUNT> 0)
@@ -605,7 +610,7 @@ namespace ReaderClouCL7206C2
             
             var t = new TagReadInfo
             {
-                AntennaPort = antno,
+                AntennaPort = antno + 1,
                 Epc = tag.EPC,
                 Tid = tag.TID,
                 Rssi = tag.RSSI,

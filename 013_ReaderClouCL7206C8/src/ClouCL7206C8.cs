@@ -101,6 +101,11 @@ namespace ReaderClouCL7206C8
             return this.BlockIndex;
         }
 
+        public override Dictionary<string, string> ExecProc(string cmdName, Dictionary<string, string> p)
+        {
+            throw new NotSupportedException(cmdName);
+        }
+
         protected bool CanConnect(string ReaderName, int port)
         {
             try
@@ -217,8 +222,8 @@ namespace ReaderClouCL7206C8
                         {
                             foreach (TagReadInfo info in Items)
                             {
-                                if (IsMappedOut(info.AntennaPort))
-                                    SendToOut(info.AntennaPort, info);
+                                if (IsMappedOut(info.AntennaPort - 1))
+                                    SendToOut(info.AntennaPort - 1, info);
                             }
                             FlushSend();
                         }
@@ -329,7 +334,7 @@ namespace ReaderClouCL7206C8
 
         /// <summary>
         /// One tag report can become several reads, one per antenna with a non-zero count. ANTn
-        /// maps to 0-based port n-1, and every copy carries the same TotalCount.
+        /// goes to 0-based output n-1 with AntennaPort n, and every copy carries the same TotalCount.
         /// </summary>
         public void OutPutTags(Tag_Model tag)
         {
@@ -347,7 +352,7 @@ namespace ReaderClouCL7206C8
         {
             var ti = new TagReadInfo()
             {
-                AntennaPort = antno,
+                AntennaPort = antno + 1,
                 Epc = tag.EPC,
                 Tid = tag.TID,
                 Rssi = tag.RSSI,
@@ -394,10 +399,10 @@ namespace ReaderClouCL7206C8
                     else 
                     {
                         // Rounds up to a multiple of 500 ms. Each loop step is 250 ms high then
-                        // 250 ms low, so 600 ms becomes 1000 ms, which gives four cycles.
+                        // 250 ms low, so 600 ms becomes 1000 ms, which gives two cycles.
                         int wait = ((int)ms + 499) / 500 * 500; //600 -> 1000, 1000 -> 1000, 2000->2000,  5346->5500 in MS
                         TimeSpan singleWait = TimeSpan.FromMilliseconds(250);
-                        for (int i = 0; i < wait; i += 250)
+                        for (int i = 0; i < wait; i += 500)
                         {
                             singlePulse(conID, GpoId, singleWait);
                             Thread.Sleep(singleWait);
@@ -423,7 +428,7 @@ namespace ReaderClouCL7206C8
                 throw new Exception("CreateTcpConn fail");
             // Stops any inventory left running from an earlier session before reconfiguring.
             RFIDReader._Tag6C.Stop(con);
-            for (int i = 1; i < MaxGpo; ++i)
+            for (int i = 1; i <= MaxGpo; ++i)
             {
                 RFIDReader._ReaderConfig.SetReaderGPOState(con, new Dictionary<eGPO, eGPOState> { { (eGPO)i, eGPOState.Low } });
             }
@@ -487,7 +492,7 @@ namespace ReaderClouCL7206C8
             int ico = -1;
             try
             {
-                ico = RFIDReader._Tag6C.GetEPC(ConnID, antNum, eReadType.Inventory, eMatchCode.None, "", -1, "");
+                ico = RFIDReader._Tag6C.GetEPC_ReservedData(ConnID, antNum, eReadType.Inventory, 0, 4, eMatchCode.None, "", -1, "");
             }
             catch
             {
