@@ -27,8 +27,10 @@ namespace DeviceStandIn
         int mask, wordStart, wordCount;
         string what;
 
-        /// <summary>Every command received, in order.</summary>
-        public readonly List<string> Received = new List<string>();
+        readonly List<string> received = new List<string>();
+
+        /// <summary>A copy of every command received, in order.</summary>
+        public List<string> Received { get { lock (sync) return new List<string>(received); } }
 
         public ClouDevice(int port, string mac, TagFeed feed)
         {
@@ -113,7 +115,7 @@ namespace DeviceStandIn
             var f = line.Split(' ');
             lock (sync)
             {
-                Received.Add(line);
+                received.Add(line);
                 switch (f[0])
                 {
                     case "MAC":

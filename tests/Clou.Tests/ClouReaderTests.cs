@@ -135,12 +135,11 @@ namespace Clou.Tests
         {
             var rdr = Run("ClouCL7206C2", x => true, new Dictionary<string, object> {
                 { "AntennaPower1", 30 }, { "AntennaPower2", 30 }, { "AntennaPower3", 30 }, { "ReadTid", true } }, 1);
-            WaitFor(() => rdr.Status() == RunStates.Connected);
-            Assert.Contains("GPO 4=0", device.Received);
-
             feed.Add("E20000000000000000000003 E2801111 3 -60");
             feed.Add("E20000000000000000000002 E2802222 2 -55.5");
             var t = Next();
+            WaitFor(() => rdr.Status() == RunStates.Connected);
+            Assert.Contains("GPO 4=0", device.Received);
             Assert.Equal("E20000000000000000000002", t.Epc);
             Assert.Equal("E2802222", t.Tid);
             Assert.Equal(2, t.AntennaPort);
@@ -153,11 +152,10 @@ namespace Clou.Tests
         {
             var rdr = Run("ClouCL7206C8", x => true, new Dictionary<string, object> {
                 { "AntennaPower8", 25 }, { "ReadReserv", true } }, 7);
-            WaitFor(() => rdr.Status() == RunStates.Connected);
-            Assert.Contains("GPO 4=0", device.Received);
-
             feed.Add("E20000000000000000000008 E2808888 8 -40 00001111AAAABBBBCCCC");
             var t = Next();
+            WaitFor(() => rdr.Status() == RunStates.Connected);
+            Assert.Contains("GPO 4=0", device.Received);
             Assert.Equal("E20000000000000000000008", t.Epc);
             Assert.Equal(8, t.AntennaPort);
             Assert.Equal("00001111AAAABBBB", t.stringSource["Reserved"]);
