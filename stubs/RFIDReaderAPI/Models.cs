@@ -8,7 +8,7 @@ namespace RFIDReaderAPI
     [Flags]
     public enum eAntennaNo { _1 = 1, _2 = 2, _3 = 4, _4 = 8, _5 = 16, _6 = 32, _7 = 64, _8 = 128 }
 
-    public enum eReadType { Single, Inventory }
+    public enum eReadType { Inventory }
 
     public enum eMatchCode { None }
 
@@ -32,11 +32,9 @@ namespace RFIDReaderAPI.Models
         public int ANT1_COUNT, ANT2_COUNT, ANT3_COUNT, ANT4_COUNT, ANT5_COUNT, ANT6_COUNT, ANT7_COUNT, ANT8_COUNT;
     }
 
-    /// <summary>A GPI change; the stand-in device reports none.</summary>
+    /// <summary>A GPI change; the stand-in device reports none, so it has no members here.</summary>
     public class GPI_Model
     {
-        public int GpiIndex;
-        public int GpiState;
     }
 }
 
