@@ -44,6 +44,8 @@ namespace ServiceCore
 			string addr = settings.Get<string>("Address", "http://0.0.0.0:8000/");
             bool StaticFromFs = settings.Get<bool>("StaticInFs", false);
             string StaticFS = settings.Get<string>("StaticInFsPath", @"..\..\Res\static");
+            ServiceWorkerHost.StaticInFs = StaticFromFs;
+            ServiceWorkerHost.StaticInFsPath = StaticFS;
             string serviceName = settings.Get<string>("ServiceName", "WebServiceSelfHosted");
 			string AppId = settings.Get<string>("AppID", "");
 			// Update runs after every key has been read with its default.
