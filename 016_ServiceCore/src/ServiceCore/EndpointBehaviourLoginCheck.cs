@@ -61,10 +61,12 @@ namespace ServiceCore
                     var ssid = Cookie(WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Cookie]);
                     string login = null;
                     // Mono's dispatcher makes a fault (ErrorHandlerToJson.ProvideFault) only of an
-                    // operation's own exception, which reaches it inside a TargetInvocationException.
+                    // operation's own exception, which reaches it inside a TargetInvocationException;
+                    // .NET Framework hands the error handler what the invoker throws.
+                    var unauthorized = new Exception(HttpStatusCode.Unauthorized.ToString());
                     lock (sessions)
                         if (ssid == null || !sessions.TryGetValue(ssid, out login))
-                            throw new TargetInvocationException(new Exception(HttpStatusCode.Unauthorized.ToString()));
+                            throw Type.GetType("Mono.Runtime") != null ? new TargetInvocationException(unauthorized) : unauthorized;
                     WcfContext.Current.Items["ssidIn"] = ssid;
                     DB.GenContext(login);
                 }
