@@ -58,7 +58,6 @@ namespace ServiceCore.Tests
 
         public void Restart()
         {
-            CoreService.readers.StopAll();
             CoreService.Stop();
             Start();
         }
@@ -100,9 +99,20 @@ namespace ServiceCore.Tests
             return cond();
         }
 
+        /// <summary>
+        /// Reads a file that the FileLog block may be writing: a read that did not share writing
+        /// would make the block's write fail, and that line would be lost.
+        /// </summary>
+        public static string Read(string path)
+        {
+            if (!File.Exists(path))
+                return "";
+            using (var r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return r.ReadToEnd();
+        }
+
         public void Dispose()
         {
-            CoreService.readers.StopAll();
             CoreService.Stop();
             Http.Dispose();
             try { Directory.Delete(Dir, true); } catch (IOException) { }

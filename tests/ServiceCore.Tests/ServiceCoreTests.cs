@@ -118,7 +118,7 @@ namespace ServiceCore.Tests
                 var links = "[{\"from\":{\"block\":1,\"out\":0},\"to\":{\"block\":2,\"in\":0}},{\"from\":{\"block\":2,\"out\":0},\"to\":{\"block\":3,\"in\":0}}]";
                 h.Post("SaveFlowLinks", "{\"links\":" + links + "}");
                 h.Post("ReaderExecProc", Put("E200AB"));
-                Assert.True(Host.Eventually(() => File.Exists(file) && File.ReadAllText(file).Contains("tag E200AB")));
+                Assert.True(Host.Eventually(() => Host.Read(file).Contains("tag E200AB")));
 
                 h.Post("UpdateFlowBlockConfig", "{\"BlockId\":3,\"keys\":[\"Name\"],\"values\":[\"reads\"]}");
                 Assert.Contains("{\"Key\":\"Name\",\"Value\":\"reads\"}", h.Post("GetBlockConfig", "{\"BlockId\":3}"));
@@ -130,7 +130,7 @@ namespace ServiceCore.Tests
                 Assert.Contains("{\"Key\":\"Name\",\"Value\":\"reads\"}", h.Post("GetBlockConfig", "{\"BlockId\":3}"));
                 Assert.Equal(2, h.Post("GetFlowBlocksLinks").Split(new[] { "\"from\"" }, StringSplitOptions.None).Length - 1);
                 h.Post("ReaderExecProc", Put("E300CD"));
-                Assert.True(Host.Eventually(() => File.ReadAllText(file).Contains("tag E300CD")));
+                Assert.True(Host.Eventually(() => Host.Read(file).Contains("tag E300CD")));
 
                 h.Post("DisableBlock", "{\"BlockId\":2}");
                 Assert.Contains("{\"Key\":\"IsEnabled\",\"Value\":\"False\"}", h.Post("GetBlockConfig", "{\"BlockId\":2}"));
@@ -159,7 +159,6 @@ namespace ServiceCore.Tests
         {
             using (var h = new Host())
             {
-                CoreService.readers.StopAll();
                 CoreService.Stop();
                 using (var form = new RfidServiceControl.frmMain())
                 {
@@ -172,6 +171,7 @@ namespace ServiceCore.Tests
 
                     ((Button)form.Controls.Find("btnStop", true)[0]).PerformClick();
                     Assert.ThrowsAny<Exception>(() => h.Get(""));
+                    Assert.Contains(CoreService.mainlog.All(), x => x.EndsWith("Readers Stopped"));
                 }
             }
         }

@@ -126,6 +126,7 @@ namespace ServiceCore
 			if (host == null) return;
 			host.Close();
 			host = null;
+			readers.StopAll();
 		}
 
 
