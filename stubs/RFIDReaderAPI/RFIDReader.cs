@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using RFIDReaderAPI.Interface;
@@ -26,16 +25,16 @@ namespace RFIDReaderAPI
         public static readonly ReaderConfig _ReaderConfig = new ReaderConfig();
 
         /// <summary>
-        /// Connects to "host:port" (an open connection of that id is closed first); localAddress,
-        /// "ip:port", binds the local end when given.
+        /// Connects to "host:port" (an open connection of that id is closed first). The readers
+        /// pass no third argument but null, so it is taken and not used.
         /// </summary>
-        public static bool CreateTcpConn(string connID, IAsynchronousMessage msg, string localAddress = null)
+        public static bool CreateTcpConn(string connID, IAsynchronousMessage msg, string unused = null)
         {
             CloseConn(connID);
             Connection c;
             try
             {
-                c = new Connection(connID, msg, localAddress);
+                c = new Connection(connID, msg);
             }
             catch (Exception e)
             {
@@ -105,23 +104,13 @@ namespace RFIDReaderAPI
         readonly BlockingCollection<string> replies = new BlockingCollection<string>();
         readonly object sendlock = new object();
 
-        public Connection(string id, IAsynchronousMessage msg, string localAddress)
+        public Connection(string id, IAsynchronousMessage msg)
         {
             Id = id;
             Msg = msg;
-            string host;
-            int port;
-            Split(id, out host, out port);
-            if (localAddress == null)
-                client = new TcpClient();
-            else
-            {
-                string lhost;
-                int lport;
-                Split(localAddress, out lhost, out lport);
-                client = new TcpClient(new IPEndPoint(IPAddress.Parse(lhost), lport));
-            }
-            if (!client.ConnectAsync(host, port).Wait(3000))
+            int i = id.LastIndexOf(':');
+            client = new TcpClient();
+            if (!client.ConnectAsync(id.Substring(0, i), int.Parse(id.Substring(i + 1), CultureInfo.InvariantCulture)).Wait(3000))
             {
                 client.Close();
                 throw new TimeoutException("no answer");
@@ -129,13 +118,6 @@ namespace RFIDReaderAPI
             var stream = client.GetStream();
             reader = new StreamReader(stream);
             writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
-        }
-
-        static void Split(string hostport, out string host, out int port)
-        {
-            int i = hostport.LastIndexOf(':');
-            host = hostport.Substring(0, i);
-            port = int.Parse(hostport.Substring(i + 1), CultureInfo.InvariantCulture);
         }
 
         public void StartReading()
