@@ -143,11 +143,14 @@ namespace ServiceCore.Tests
         }
 
         [Fact]
-        public void Flow_block_is_NotLicensed_when_the_service_licence_refuses()
+        public void Reader_and_flow_block_are_NotLicensed_when_the_service_licence_refuses()
         {
             using (var h = new Host())
             {
                 h.Login();
+                h.Post("AddReader", Dbg);
+                Assert.Contains("NotLicensed EventDebug", h.Post("GetMainLog"));
+                Assert.Equal("[]", h.Post("GetReadersState"));
                 h.Post("AddFlowBlock", "{\"BlockId\":3,\"keys\":[\"PluginName\"],\"values\":[\"FileLog\"]}");
                 Assert.Contains("NotLicensed FileLog", h.Post("GetMainLog"));
                 Assert.Equal("[]", h.Post("GetFlowBlockIDs"));

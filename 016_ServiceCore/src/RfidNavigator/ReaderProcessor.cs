@@ -97,8 +97,9 @@ namespace RfidNavigator
 
         /// <summary>
         /// A duplicate block id is only logged, with no exception. The new settings entry is
-        /// written and saved before the plugin factory is looked up, so an unknown PluginName
-        /// throws after the entry has already been persisted.
+        /// written and saved before the licence check and the plugin factory lookup, so an unlicensed
+        /// plugin (logged "NotLicensed", no reader) or an unknown PluginName (throws) leaves the entry
+        /// persisted.
         /// </summary>
         public void AddReader(int BlockId, Dictionary<string, string> newsettings)
         {
@@ -119,6 +120,11 @@ namespace RfidNavigator
             sub.Set("blockid", BlockId);
             sub.Set("IsEnabled", true);
             sub.Update();
+            if (!lic(name))
+            {
+                OnLog("NotLicensed " + name);
+                return;
+            }
             IRfidPluginFabric fabric;
             lock (CoreService.plugins.readersFabrics)
             {
