@@ -187,7 +187,7 @@ namespace FlowBlockTimeFilter
                 string gr = group(rd);
                 if (!prevreads.ContainsKey(gr))
                 {
-                    SendToOut(0, rd);
+                    if (IsMappedOut(0)) SendToOut(0, rd);
                     prevreads[gr] = rd;
                     prevreadsDt[gr] = DateTime.Now;
                 }
@@ -198,7 +198,7 @@ namespace FlowBlockTimeFilter
                     TimeSpan tm = rd.DateRead - prevreadsDt[gr];
                     if (tm > TimeSpan.FromMilliseconds(TimeoutMs))
                     {
-                        SendToOut(0, rd);
+                        if (IsMappedOut(0)) SendToOut(0, rd);
                         prevreads[gr] = rd;
                         prevreadsDt[gr] = DateTime.Now;
                     }
@@ -214,7 +214,7 @@ namespace FlowBlockTimeFilter
                 string gr = group(rd);
                 if (!prevreads.ContainsKey(gr))
                 {
-                    SendToOut(0, rd);
+                    if (IsMappedOut(0)) SendToOut(0, rd);
                     prevreads[gr] = rd;
                     prevreadsDt[gr] = DateTime.Now;
                 }
@@ -227,7 +227,7 @@ namespace FlowBlockTimeFilter
                     TimeSpan tm = DateTime.Now - prevreadsDt[gr];
                     prevreads[gr] = rd;
                     prevreadsDt[gr] = DateTime.Now;
-                    if (tm > TimeSpan.FromMilliseconds(TimeoutMs)) SendToOut(0, rd);
+                    if (tm > TimeSpan.FromMilliseconds(TimeoutMs) && IsMappedOut(0)) SendToOut(0, rd);
                 }
             }
             this.FlushSend();
@@ -263,7 +263,7 @@ namespace FlowBlockTimeFilter
                         TimeSpan tsp = dt2 - prevreadsDt[s];
                         if (tsp > TimeSpan.FromMilliseconds(TimeoutMs))
                         {
-                            SendToOut(0, prevreads[s]);
+                            if (IsMappedOut(0)) SendToOut(0, prevreads[s]);
                             toDelete.Add(s);
                         }
                     }

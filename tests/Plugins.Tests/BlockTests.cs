@@ -192,5 +192,23 @@ namespace Plugins.Tests
             block.OnDelete();
             Assert.Single(sink.All);
         }
+
+        [Fact]
+        public void TimeFilterWithoutOutputLinkDropsReadsUntilLinked()
+        {
+            foreach (var mode in new[] { new object[] { "IsAbsolute", true }, new object[] { "IsAbsolute", false }, new object[] { "TriggerType", "Последнее чтение" } })
+            {
+                var block = new FTimeFilter().CreateBlock(2);
+                block.Init(Cfg(new object[] { "TimeoutMs", 100 }.Concat(mode).ToArray()), Lic("TimeFilter"), null);
+                var src = Source(block);
+                Send(src, Read(src, "E1"));
+                Thread.Sleep(400);
+                var sink = new Sink();
+                block.MapOutAdd(0, 3, 0, sink.Put);
+                Send(src, Read(src, "E2"));
+                Assert.Equal(new[] { "E2" }, sink.Wait(1).Select(r => r.Epc));
+                block.OnDelete();
+            }
+        }
     }
 }
