@@ -23,6 +23,7 @@ namespace ServiceCore.Tests
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "sc-test-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
+        public readonly string Root;
         public readonly HttpClient Http = new HttpClient(new HttpClientHandler() { CookieContainer = new CookieContainer() }) { Timeout = TimeSpan.FromSeconds(20) };
 
         public Host()
@@ -30,6 +31,7 @@ namespace ServiceCore.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "RfidService.sln")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
+            Root = root;
             Directory.CreateDirectory(Path.Combine(Dir, "plugins"));
             foreach (var p in new[] { "FlowBlockFileLog", "ReaderEventDebug", "FlowBlockMaskFilter" })
                 File.Copy(Path.Combine(root, "bin", "plugins", p + ".dll"), Path.Combine(Dir, "plugins", p + ".dll"));

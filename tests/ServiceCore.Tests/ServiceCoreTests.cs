@@ -34,6 +34,15 @@ namespace ServiceCore.Tests
                 Assert.Contains("plugins['MaskFilter']", plugins);
                 Assert.Contains("jQuery", h.Get("js/jquery.min.js"));
                 Assert.Equal(HttpStatusCode.NotFound, h.Http.GetAsync(h.Url + "js/none.js").Result.StatusCode);
+
+                // StaticInFs serves the page from the source folder, which the build fills with the npm scripts.
+                CoreService.Stop();
+                var page = Path.Combine(h.Root, "016_ServiceCore", "Res", "static");
+                var cfg = Path.Combine(h.Dir, "config.xml");
+                File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("<StaticInFs>False", "<StaticInFs>True").Replace(@"..\..\Res\static", page));
+                h.Start();
+                Assert.Equal(File.ReadAllText(Path.Combine(page, "index.html")), h.Get(""));
+                Assert.Equal(File.ReadAllText(Path.Combine(page, "js", "jquery.min.js")), h.Get("js/jquery.min.js"));
             }
         }
 
