@@ -152,6 +152,37 @@ namespace ServiceCore.Tests
         }
 
         [Fact]
+        public void Disabled_block_stays_unwired_and_a_missing_plugin_is_skipped_at_load()
+        {
+            using (var h = new Host())
+            {
+                var file = Path.Combine(h.Dir, "reads.txt");
+                h.OwnLicence();
+                h.Login();
+                h.Post("AddReader", Dbg);
+                h.Post("AddFlowBlock", "{\"BlockId\":3,\"keys\":[\"PluginName\",\"Filename\",\"Template\"],\"values\":[\"FileLog\",\"" + file + "\",\"tag %EPC%\"]}");
+                h.Post("DisableBlock", "{\"BlockId\":3}");
+                h.Post("SaveFlowLinks", "{\"links\":[{\"from\":{\"block\":1,\"out\":0},\"to\":{\"block\":3,\"in\":0}}]}");
+                h.Post("ReaderExecProc", Put("E1"));
+                h.Restart();
+                h.OwnLicence();
+                h.Post("ReaderExecProc", Put("E2"));
+                h.Post("EnableBlock", "{\"BlockId\":3}");
+                h.Post("ReaderExecProc", Put("E3"));
+                Assert.True(Host.Eventually(() => Host.Read(file).Contains("tag E3")));
+                Thread.Sleep(300);
+                Assert.Equal(new[] { "tag E3" }, Host.Read(file).Split('\n').Where(x => x.Contains(",Read,")).Select(x => x.Trim().Split(',').Last()));
+
+                // The row of a block whose plugin is not installed stays in config.xml; loading skips it.
+                Assert.Equal(HttpStatusCode.InternalServerError, h.Call("AddFlowBlock", "{\"BlockId\":4,\"keys\":[\"PluginName\"],\"values\":[\"Missing\"]}").StatusCode);
+                h.Restart();
+                h.OwnLicence();
+                Assert.Contains("Not found Missing in flow blocks", h.Post("GetMainLog"));
+                Assert.Equal(new[] { "1", "3" }, h.Post("GetFlowBlockIDs").Trim('[', ']').Split(',').OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void Reader_and_flow_block_are_NotLicensed_when_the_service_licence_refuses()
         {
             using (var h = new Host())

@@ -121,10 +121,13 @@ namespace ServiceCore.EventCore {
             // inPorts is indexed by port number; an inport that is out of range throws here.
             Console.WriteLine("Method=" + inPorts[link.to.inport]);
             
-            from.MapOutAdd(link.from.outport, 
-                link.to.block, 
-                link.to.inport,
-                inPorts[link.to.inport]  );
+            // As in EnableLink, a link with a disabled end is stored but wired only once both
+            // ends are enabled.
+            if (from.IsEnabled && to.IsEnabled)
+                from.MapOutAdd(link.from.outport, 
+                    link.to.block, 
+                    link.to.inport,
+                    inPorts[link.to.inport]  );
 
             var L = cfgLink(link, flowLines);
             // Clears the deleted mark left behind if this link was removed earlier.
@@ -193,38 +196,36 @@ namespace ServiceCore.EventCore {
                 var dgb = string.Join(",", allblocks.Keys);              
                 Console.WriteLine(dgb);
 
-                // The duplicate check and the insert happen under separate locks, so two
-                // concurrent adds with one id can both pass this check.
+                // The duplicate check and the insert happen under one lock, so of two concurrent
+                // adds with one id only the first passes this check.
                 if (allblocks.ContainsKey(BlockId)) { OnLog("Dublicate Block ID"); return; }
-            }
 
-            var flow = settings.GetSub("EventsFlow");
-            var flowBlocks = flow.GetArr("Blocks");
-            // The settings row is created and saved before the plugin and licence checks; if
-            // either fails, the row stays in settings.
-            var cfgBlock = flowBlocks.AddNew();
-            foreach (var kv in newsettings) cfgBlock.Set(kv.Key, kv.Value);
+                var flow = settings.GetSub("EventsFlow");
+                var flowBlocks = flow.GetArr("Blocks");
+                // The settings row is created and saved before the plugin and licence checks; if
+                // either fails, the row stays in settings.
+                var cfgBlock = flowBlocks.AddNew();
+                foreach (var kv in newsettings) cfgBlock.Set(kv.Key, kv.Value);
 
-            var key = cfgBlock.Get<string>("PluginName", "PluginName");
-            cfgBlock.Set("blockid", BlockId);
-            cfgBlock.Update();
+                var key = cfgBlock.Get<string>("PluginName", "PluginName");
+                cfgBlock.Set("blockid", BlockId);
+                cfgBlock.Update();
 
-            IFlowBlockPluginFabric fb;
-            lock (CoreService.plugins.flowblocksFabrics)
-                fb = CoreService.plugins.flowblocksFabrics[key];
+                IFlowBlockPluginFabric fb;
+                lock (CoreService.plugins.flowblocksFabrics)
+                    fb = CoreService.plugins.flowblocksFabrics[key];
             
-            IFlowBlock block = fb.CreateBlock(BlockId);
+                IFlowBlock block = fb.CreateBlock(BlockId);
 
-            if (!lic(key)) {
-                OnLog("NotLicensed " + key);
-                Console.WriteLine("NotLicensed " +key);
-                return;
-            }
+                if (!lic(key)) {
+                    OnLog("NotLicensed " + key);
+                    Console.WriteLine("NotLicensed " +key);
+                    return;
+                }
 
-            block.Init(cfgBlock, lic, this);
-            block.OnAllBlocksInited();
+                block.Init(cfgBlock, lic, this);
+                block.OnAllBlocksInited();
 
-            lock (allblocks) {
                 allblocks[BlockId] = block;
                 allsettings[BlockId] = cfgBlock;
             }
@@ -254,9 +255,12 @@ namespace ServiceCore.EventCore {
                 foreach (var kv in newsettings) cfgBlock.Set(kv.Key, kv.Value);
                 cfgBlock.Update();
 
-                // Init runs again so the block picks up the changed settings.
-                block.Init(cfgBlock, lic, this);
-                block.OnAllBlocksInited();
+                // Init runs again so an enabled block picks up the changed settings; a disabled
+                // one picks them up when EnableBlockInternal initialises it.
+                if (block.IsEnabled) {
+                    block.Init(cfgBlock, lic, this);
+                    block.OnAllBlocksInited();
+                }
             }
 
 
@@ -462,10 +466,14 @@ namespace ServiceCore.EventCore {
 
                 IFlowBlockPluginFabric fb;
                 lock (CoreService.plugins.flowblocksFabrics) {
-                    fb = CoreService.plugins.flowblocksFabrics[key];
+                    if (!CoreService.plugins.flowblocksFabrics.TryGetValue(key, out fb)) {
+                        OnLog("Not found " + key + " in flow blocks");
+                        continue;
+                    }
                 }
 
                 IFlowBlock block = fb.CreateBlock(id);
+                block.IsEnabled = l.Get<bool>("IsEnabled", true);
                 // Disabled blocks are created but not initialised; EnableBlockInternal initialises
                 // them later.
                 if(block.IsEnabled) block.Init(l, lic, this);
