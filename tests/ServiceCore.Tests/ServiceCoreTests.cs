@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -102,8 +103,13 @@ namespace ServiceCore.Tests
                 h.Post("ReaderExecProc", Put("E2"));
                 Assert.Contains("Reader disabled", h.Post("GetReaderLog", "{\"BlockId\":1}"));
 
+                h.Post("EnableReader", "{\"BlockId\":1}");
+                var rdr = CoreService.readers.allreaders[1];
                 h.Post("RemoveReader", "{\"BlockId\":1}");
                 Assert.Equal("[]", h.Post("GetReadersState"));
+                // A restore pass that took its snapshot before the removal does not reconnect it.
+                typeof(RfidNavigator.ReaderProcessor).GetMethod("RestoreReader", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(CoreService.readers, new object[] { rdr });
+                Assert.DoesNotContain(rdr.GetLogs(), x => x.Contains("Reconnect"));
                 var gone = h.Call("GetReaderConfig", "{\"BlockId\":1}");
                 Assert.Equal(HttpStatusCode.InternalServerError, gone.StatusCode);
                 Assert.Equal("{\"Message\":\"Server Error\"}", gone.Content.ReadAsStringAsync().Result);

@@ -198,8 +198,8 @@ namespace RfidNavigator
         }
 
         /// <summary>
-        /// The reader is stopped before it leaves the dictionaries, so the restore loop, which
-        /// works on a snapshot, may still check it one last time.
+        /// The reader is disabled and stopped before it leaves the dictionaries, so the restore
+        /// loop, which works on a snapshot, may still check it one last time but not reconnect it.
         /// </summary>
         public void RemoveReader(int BlockId)
         {
@@ -208,6 +208,7 @@ namespace RfidNavigator
                 var rdr = allreaders[BlockId];
                 lock (rdr)
                 {
+                    rdr.IsEnabled = false;
                     rdr.StopReader();
                     allreaders.Remove(BlockId);
                     allsettings.Remove(BlockId);
