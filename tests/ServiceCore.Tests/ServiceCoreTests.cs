@@ -28,6 +28,7 @@ namespace ServiceCore.Tests
                 Assert.Equal("text/html; charset=utf-8", index.Content.Headers.ContentType.ToString());
                 Assert.Contains("js/api.js", index.Content.ReadAsStringAsync().Result);
                 Assert.Contains("AddReader: function(BlockId, keys, values, before, after, onerror)", h.Get("js/api.js"));
+                Assert.Contains("serviceName: document.location.protocol+'//'+document.location.host", h.Get("js/api.js"));
                 Assert.DoesNotContain("StaticContent", h.Get("js/api.js"));
                 var plugins = h.Get("js/_plugins.js");
                 Assert.StartsWith("var plugins = {};", plugins);

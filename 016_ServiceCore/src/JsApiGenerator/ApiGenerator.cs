@@ -12,7 +12,7 @@ namespace JsApiGenerator
     class ApiGenerator
     {
         private static HashSet<string> ExcludeMethods = new HashSet<string>() { "Index", "StaticContent" }; 
-        private static HashSet<Type> NumericType = new HashSet<Type>() { typeof(int), typeof(long), typeof(float), typeof(decimal) };        
+        private static HashSet<Type> NumericType = new HashSet<Type>() { typeof(int), typeof(long), typeof(float), typeof(decimal), typeof(double), typeof(short) };        
 
         #region JS_CONTENT
         private const string JS_HEAD = @"
@@ -49,7 +49,7 @@ namespace JsApiGenerator
 ";
         private const string JS_APIHEAD = @"
 api = {
-    serviceName: 'http://'+document.location.host,
+    serviceName: document.location.protocol+'//'+document.location.host,
     /**
      * @type {OnUnauth}
      */
@@ -190,7 +190,7 @@ api = {
                 req.setRequestHeader('Accept','application/json');
             },
             success: function (data, textStatus) {
-                if(typeof after !== 'undefined')
+                if(typeof after !== 'undefined' && after)
                     after(method);
                 OnSuccsess(data);
                 if (DEBUG)
@@ -317,7 +317,7 @@ api = {
                     req.setRequestHeader('Accept', 'application/json');
                 },
             success: function(data, textStatus) {
-                    if (typeof after !== 'undefined')
+                    if (typeof after !== 'undefined' && after)
                         after(method);
                     OnSuccsess(data);
                 },
@@ -434,7 +434,7 @@ api = {
                 req.setRequestHeader('Accept','application/json');
             },
             success: function (data, textStatus) {
-                if(typeof after !== 'undefined')
+                if(typeof after !== 'undefined' && after)
                     after(method);
                 OnSuccsess(data);
             },
@@ -519,12 +519,12 @@ api = {
         {
             if (jstype.IsGenericType && jstype.GetGenericTypeDefinition() == typeof(List<>))
                 return JS_LocalType(jstype.GetGenericArguments()[0]);
+            else if (jstype.IsGenericType && jstype.GetGenericTypeDefinition() == typeof(Nullable<>))
+                return JS_LocalType(jstype.GetGenericArguments()[0]);
             else if(jstype.Assembly != pluginAssembly &&  !jstype.Assembly.FullName.StartsWith("EntityData"))
                 return null;
             else if (Attribute.GetCustomAttribute(jstype, typeof(DataContractAttribute)) != null)
                 return jstype;
-            else if (jstype.IsGenericType && jstype.GetGenericTypeDefinition() == typeof(Nullable<>))
-                return JS_LocalType(jstype.GetGenericArguments()[0]);
             else
             {
                 // Arrays and other IList<T> implementations from the accepted assemblies are

@@ -104,7 +104,7 @@ namespace ServiceCore
 			plugins.RegPluginsStatic(ServiceWorkerHost.files);
 			
 			host = new WebServiceHost(typeof(ServiceWorkerHost));
-			host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
+			host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = false;
 			var webBehaviour = new WebHttpBehaviorJsonErrors() { FaultExceptionEnabled = true };
 
 			var check = new EndpointBehaviourLoginCheck();
@@ -172,9 +172,13 @@ namespace ServiceCore
 
 		static Assembly LoadSubAsm(Assembly pluginAssembly, string path)
 		{
-			Stream stream = pluginAssembly.GetManifestResourceStream(path);
-			byte[] block = new byte[stream.Length];
-			stream.Read(block, 0, block.Length);
+			byte[] block;
+			using (Stream stream = pluginAssembly.GetManifestResourceStream(path))
+			using (var copy = new MemoryStream())
+			{
+				stream.CopyTo(copy);
+				block = copy.ToArray();
+			}
 			Assembly BlockAssembly = Assembly.Load(block);
 			// Embedded assemblies may carry their own embedded DLLs, so the scan recurses into
 			// each one loaded.
