@@ -118,11 +118,11 @@ namespace ServiceCore.Auth.Store
                 }
             }
 
-            if (dbDict.Count < checkVals.Count)
+            if (checkVals.Keys.Any(r => !dbDict.ContainsKey(r)))
             {
                 modify = true;
 
-                for (int r = dbDict.Count + 1; r < checkVals.Count + 1; r++)
+                foreach (int r in checkVals.Keys.Where(r => !dbDict.ContainsKey(r)))
                 {
                     contextAll.auth_RoleType.Add(new auth_RoleType() { ID = r, Name = checkVals[r].ToString(), HasSubtype = CheckSub.Contains(checkVals[r]) ? 1 : -1 });
                 }
@@ -197,7 +197,7 @@ namespace ServiceCore.Auth.Store
                 var forDelList = new HashSet<string>();
 
                 foreach (var login in usersContexts.Keys) if (usersContexts[login].IsExpired) forDelList.Add(login);
-                foreach (var login in forDelList)          usersContexts.Remove(login);
+                foreach (var login in forDelList)          { usersContexts[login].entity?.Dispose(); usersContexts.Remove(login); }
 
                 lastContextClean = DateTime.Now;
             }
@@ -262,7 +262,7 @@ namespace ServiceCore.Auth.Store
             {
                 entity = new ServiceEntities(ConnStr);
                 user = entity.auth_Login.FirstOrDefault(l => l.Login.ToUpper() == LoginUpper);
-                if (user == null) throw new KeyNotFoundException("Login not exist");
+                if (user == null) { entity.Dispose(); throw new KeyNotFoundException("Login not exist"); }
 
                 lastAccess = DateTime.Now;
 
