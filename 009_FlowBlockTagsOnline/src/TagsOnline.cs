@@ -329,10 +329,12 @@ namespace FlowBlockTagsOnline
                 holdreadsTime = new Dictionary<string, DateTime>();
             }
 
-            // Only groups whose last batch arrived within TimeoutMs before this call are returned.
-            var mindt = DateTime.Now.AddMilliseconds(-TimeoutMs);
+            // Only groups whose last batch arrived within TimeoutMs before this call are returned;
+            // a TimeoutMs of 0, the default, sets no limit. The template slots are shared by the
+            // block, so calls on different threads render one at a time.
+            var mindt = TimeoutMs > 0 ? DateTime.Now.AddMilliseconds(-TimeoutMs) : DateTime.MinValue;
             foreach (var kv in currreads.Where((kv) => times[kv.Key] > mindt))
-                Result[Result.Count.ToString()] = RenderTemplate(kv.Value);
+                lock (template) Result[Result.Count.ToString()] = RenderTemplate(kv.Value);
 
 
             return Result;
@@ -382,7 +384,7 @@ namespace FlowBlockTagsOnline
 
         private void ClearOld()
         {
-            var mindt = DateTime.Now.AddMilliseconds(-TimeoutMs);
+            var mindt = TimeoutMs > 0 ? DateTime.Now.AddMilliseconds(-TimeoutMs) : DateTime.MinValue;
             var lst = new List<string>();
             // Expired keys are collected first because removing from a Dictionary while
             // enumerating it throws.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ExportPluginsTypes;
 using FlowBlockFileLog;
 using FlowBlockLogAdd;
@@ -148,6 +149,48 @@ namespace Plugins.Tests
             Assert.Equal("OK", got["Result"]);
             Assert.Equal(new[] { "E1@2 03:04 1", "E2@1 03:04 1" }, got.Where(kv => kv.Key != "Result").Select(kv => kv.Value).OrderBy(v => v));
             Assert.Single(block.ExecProc("GetAndClear", new Dictionary<string, string>()));
+
+            // Without TimeoutMs no group is too old.
+            block = new FTagsOnline().CreateBlock(3);
+            block.Init(Cfg("Template", "%EPC%"), Lic("TagsOnline"), null);
+            src = Source(block);
+            Send(src, Read(src, "E3"));
+            Assert.Equal("E3", block.ExecProc("GetAndClear", new Dictionary<string, string>())["1"]);
+        }
+
+        class SlowText
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+
+            public override string ToString()
+            {
+                Entered.Set();
+                Go.Wait(3000);
+                return "x";
+            }
+        }
+
+        [Fact]
+        public void TagsOnlineConcurrentGetAndClearRenderEachItsOwnRead()
+        {
+            var block = new FTagsOnline().CreateBlock(2);
+            block.Init(Cfg("Template", "%EPC% %SrcObj:k%", "TimeoutMs", 60000), Lic("TagsOnline"), null);
+            var src = Source(block);
+            var slow = new SlowText();
+            var first = Read(src, "E1");
+            first.objectSource = new Dictionary<string, object> { { "k", slow } };
+            Send(src, first);
+            var a = Task.Factory.StartNew(() => block.ExecProc("GetAndClear", new Dictionary<string, string>())["1"], TaskCreationOptions.LongRunning);
+            // The first call is rendering E1 when the second call starts.
+            Assert.True(slow.Entered.Wait(3000));
+            var second = Read(src, "E2");
+            second.objectSource = new Dictionary<string, object> { { "k", "y" } };
+            Send(src, second);
+            var b = Task.Factory.StartNew(() => block.ExecProc("GetAndClear", new Dictionary<string, string>())["1"], TaskCreationOptions.LongRunning);
+            b.Wait(500);
+            slow.Go.Set();
+            Assert.Equal("E1 x", a.Result);
+            Assert.Equal("E2 y", b.Result);
         }
 
         (IFlowBlock, IRfidPortalReader, Sink) TimeFilter(params object[] cfg)
