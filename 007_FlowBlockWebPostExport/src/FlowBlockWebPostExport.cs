@@ -151,7 +151,8 @@ namespace FlowBlockWebPostExport
        httpWebRequest = (HttpWebRequest)WebRequest.Create(addr);
        if(Heads != "")
        {
-         string[] Head =  Heads.Replace("\r","").Split('\n');
+         // Blank lines, such as a trailing newline, hold no header.
+         string[] Head =  Heads.Replace("\r","").Split(new[]{'\n'},StringSplitOptions.RemoveEmptyEntries);
          foreach(string h in Head)
          {
           // Content-Type is a restricted header that Headers.Add rejects, so it goes through the
@@ -207,6 +208,9 @@ namespace FlowBlockWebPostExport
       }
       catch(Exception e)
       {
+       // An error status comes with its response in the exception; the finally closes that one
+       // too, which frees its connection.
+       if(e is WebException) httpWebResponse = ((WebException)e).Response as HttpWebResponse;
        tag.reader.OnLog(addr+"\r\n"+e.Message);
        return false;
       }

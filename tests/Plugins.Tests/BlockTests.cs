@@ -107,7 +107,7 @@ namespace Plugins.Tests
             try
             {
                 var block = new FWebPostExport().CreateBlock(2);
-                block.Init(Cfg("Template", url + "tags/%EPC%", "TemplateHead", "X-Ant: %Antenna%\nContent-Type: text/plain", "TemplateBody", "epc=%EPC%"), Lic("WebPostExport"), null);
+                block.Init(Cfg("Template", url + "tags/%EPC%", "TemplateHead", "X-Ant: %Antenna%\n\nContent-Type: text/plain\n", "TemplateBody", "epc=%EPC%"), Lic("WebPostExport"), null);
                 var src = Source(block);
                 var got = http.GetContextAsync();
                 Send(src, Read(src, "E1", 2));
