@@ -92,6 +92,16 @@ namespace Plugins.Tests
             Send(src, Read(src, "E2002"), Read(src, "5678"));
             Assert.Equal("E2002", yes.Epcs.Last());
             Assert.Equal(2, no.All.Length);
+
+            // Output 0 unlinked before any read was sent.
+            var fresh = new FMaskFilter().CreateBlock(5);
+            fresh.Init(cfg, Lic("MaskFilter"), null);
+            fresh.MapOutAdd(0, 3, 0, no.Put);
+            fresh.MapOutAdd(1, 4, 0, yes.Put);
+            fresh.MapOutDel(0, 3, 0);
+            src = Source(fresh);
+            Send(src, Read(src, "E2003"));
+            Assert.Equal("E2003", yes.Epcs.Last());
         }
 
         [Fact]

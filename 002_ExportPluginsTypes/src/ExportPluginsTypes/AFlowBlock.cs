@@ -136,6 +136,8 @@ namespace ExportPluginsTypes
                 if (OutPort_to_Blocks[OutId].Count == 0)
                 {
                     OutPort_to_Blocks.Remove(OutId);
+                    // Its buffer goes too, or the next FlushSend finds no mapping for it.
+                    OutPort_to_TmpEvents.Remove(OutId);
                     IsMapOut[OutId] = false;
                 }
             }
@@ -222,7 +224,8 @@ namespace ExportPluginsTypes
 
         public List<FlowPortMap> MapOutGet()
         {
-            return OutPort_to_Blocks.SelectMany((kv)=>kv.Value.Select((x)=>new FlowPortMap() { outid=kv.Key, blockid=x.blockid, inid=x.inid})).ToList();
+            lock (rootlock)
+                return OutPort_to_Blocks.SelectMany((kv)=>kv.Value.Select((x)=>new FlowPortMap() { outid=kv.Key, blockid=x.blockid, inid=x.inid})).ToList();
         }
     }
 }
