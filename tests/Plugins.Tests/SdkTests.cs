@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using BRIVONEX.AsyncData;
 using BRIVONEX.Settings;
@@ -46,6 +48,34 @@ namespace Plugins.Tests
             Assert.Equal(3, lines[0].Get("fromblock", -1));
             Assert.Equal("0", again.Get("EventsFlow_Lines_0__DBID", ""));
             Assert.Equal(new[] { 3 }, again.GetSub("EventsFlow").GetSimpleArr("Lines", "fromblock", -1));
+        }
+
+        [Fact]
+        public void SettingsKeepDoublesAcrossCulturesAndSkipComments()
+        {
+            var file = Path.Combine(Dir, "config.xml");
+            // Old was written by an earlier Set on a machine with a comma decimal culture.
+            File.WriteAllText(file, "<SettingsData><!-- by hand --><Old>2,5</Old></SettingsData>");
+            var h = new SettingsHolder(l => { }, new FileSettings(file));
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                h.Set("Power", 31.5);
+                Assert.Equal(31.5, h.Get("Power", 0.0));
+                Assert.Equal(2.5, h.Get("Old", 0.0));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Null(h.Get<string>("Missing", null));
+            h.Update();
+            Assert.Equal(31.5, new SettingsHolder(l => { }, new FileSettings(file)).Get("Power", 0.0));
+
+            string saved = null;
+            new SettingsHolder(l => { }, new COMStoredSettings(1, i => "<SettingsData><!-- by hand --><A>1</A></SettingsData>", (i, xml) => saved = xml));
+            Assert.Equal("<SettingsData><A>1</A></SettingsData>", saved);
         }
 
         [Fact]

@@ -34,8 +34,8 @@ namespace BRIVONEX.Settings
        
         public XmlTextReader Load()
         {
-            // The XML is merged into the holder here and null is returned, so Reload logs that the
-            // file was not found and then logs a load error.
+            // The XML is merged into the holder here and null is returned; Reload parses nothing
+            // more for this storage.
             settingsholder.UpdateFromXML(load(comID));
             return null;
         }

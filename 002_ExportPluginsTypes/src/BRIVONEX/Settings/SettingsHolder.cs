@@ -32,8 +32,9 @@ namespace BRIVONEX.Settings
 
         public void Set(string Name, object Value)
         {
-            // Values are stored through ToString, so a null Value throws here.
-            var NameValue = Value.ToString();
+            // Values are stored through ToString, so a null Value throws here. A double is
+            // written with the invariant culture, as Get reads it.
+            var NameValue = Value is double ? ((double)Value).ToString(System.Globalization.NumberFormatInfo.InvariantInfo) : Value.ToString();
             if (settings.ContainsKey(Name))
             {
                 // Writing an unchanged value leaves the updated flag clear, so Update does not
@@ -53,7 +54,7 @@ namespace BRIVONEX.Settings
 
         /// <summary>
         /// A missing key or a stored value that cannot be converted is overwritten with Default, so
-        /// a read can mark the holder as changed.
+        /// a read can mark the holder as changed. A null Default is returned without being stored.
         /// </summary>
         public T Get<T>(string Key, T Default)
         {
@@ -66,9 +67,11 @@ namespace BRIVONEX.Settings
 
                     // Only double is parsed with the invariant culture; the other numeric types
                     // use the current culture, so "1.5" reads the same on every machine only when
-                    // T is double.
+                    // T is double. A double that an earlier Set wrote in the current culture, such
+                    // as "31,5", is no invariant number and is read in the current culture.
+                    double d;
                     if (typeof(double) == typeof(T))
-                        return (T)Convert.ChangeType(settings[Key], typeof(T), System.Globalization.NumberFormatInfo.InvariantInfo);
+                        return (T)(object)(double.TryParse(settings[Key], System.Globalization.NumberStyles.Float, System.Globalization.NumberFormatInfo.InvariantInfo, out d) ? d : Convert.ToDouble(settings[Key]));
                     else
                         return (T)Convert.ChangeType(settings[Key], typeof(T));
                 }
@@ -80,7 +83,8 @@ namespace BRIVONEX.Settings
             }
             else
             {
-                Set(Key, Default);
+                if (Default != null)
+                    Set(Key, Default);
                 return Default;
             }
         }
@@ -93,17 +97,18 @@ namespace BRIVONEX.Settings
             try
             {
                 reader = store.Load();
-                // A fixed snapshot has already replaced the dictionary inside Load, so no XML is
-                // parsed for it.
-                if (store as FixedSettings != null) return;
+                // A fixed snapshot has already replaced the dictionary inside Load, and host-callback
+                // storage has merged its XML there, so no XML is parsed for them.
+                if (store as FixedSettings != null || store as COMStoredSettings != null) return;
                 if (reader == null) OnLog("Error: Cannot load settings (file not found)");
                 XmlDocument doc = new XmlDocument();
                 doc.Load(reader);
 
                 foreach (XmlNode node in doc.GetElementsByTagName("SettingsData")[0].ChildNodes)
                 {
-                    // When a tag repeats, the first one wins.
-                    if (!settings.ContainsKey(node.Name))
+                    // When a tag repeats, the first one wins. A comment or other non-element node
+                    // is no setting; its name is no XML element name and could not be saved.
+                    if (node.NodeType == XmlNodeType.Element && !settings.ContainsKey(node.Name))
                     {
                         // An empty element becomes an empty string, and only the first child
                         // node's value is kept.
@@ -151,6 +156,7 @@ namespace BRIVONEX.Settings
 
                 foreach (XmlNode node in doc.GetElementsByTagName("SettingsData")[0].ChildNodes)
                 {
+                    if (node.NodeType != XmlNodeType.Element) continue;
                     var val = (node.HasChildNodes) ? node.FirstChild.Value : "";
                     Set(node.Name, val);
                 }
