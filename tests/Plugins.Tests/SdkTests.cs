@@ -79,6 +79,20 @@ namespace Plugins.Tests
         }
 
         [Fact]
+        public void ProcessablePipeSignalsProcessedOnlyWhenNothingIsQueuedOrOut()
+        {
+            var pipe = new AsyncProcessablePipe<string>();
+            pipe.PushArray(new[] { "a", "b" });
+            Assert.Equal("a", pipe.Pop());
+            pipe.ProcessedOne();
+            // "b" is still queued.
+            var waiting = Task.Factory.StartNew(() => pipe.WaitForProcessed(), TaskCreationOptions.LongRunning);
+            Assert.False(waiting.Wait(200));
+            pipe.Clear();
+            Assert.True(waiting.Wait(3000));
+        }
+
+        [Fact]
         public void AsyncPipeHandsItemsAcrossThreadsAndDropsOldestPastLimit()
         {
             var pipe = new AsyncPipe<string>(2);

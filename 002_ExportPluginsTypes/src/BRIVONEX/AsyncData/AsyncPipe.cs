@@ -114,8 +114,10 @@ namespace BRIVONEX.AsyncData
         public void PushArray(IEnumerable<PipeType> elements)
         {
             // This checks for emptiness on a separate enumerator, so the sequence is enumerated
-            // twice and must give the same items both times.
-            if (!elements.GetEnumerator().MoveNext()) return;
+            // twice and must give the same items both times. The probe is disposed, so a
+            // sequence that holds a resource, such as lines read from a file, releases it.
+            using (var probe = elements.GetEnumerator())
+                if (!probe.MoveNext()) return;
             lock (Data)
             {
                 bool hasData = false;

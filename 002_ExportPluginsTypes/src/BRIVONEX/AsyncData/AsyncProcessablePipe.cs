@@ -47,8 +47,9 @@ namespace BRIVONEX.AsyncData
             {
                 ProcessCount = value;
                 // Nothing stops the counter from going below zero, for example after an extra
-                // ProcessedOne call, and a negative count keeps DataProcessed reset.
-                if (ProcessCount == 0)
+                // ProcessedOne call, and a negative count keeps DataProcessed reset. An item still
+                // queued is not processed either, so the count alone does not set it.
+                if (ProcessCount == 0 && Data.Count == 0)
                     DataProcessed.Set();
                 else
                     DataProcessed.Reset();
@@ -133,6 +134,10 @@ namespace BRIVONEX.AsyncData
                 {
                     Data.Clear();
                     SetNoData();
+                    // Cleared items are never processed, so with none taken out the pipe counts
+                    // as processed again.
+                    if (waitProcessItems == 0)
+                        DataProcessed.Set();
                 }
             }
         }
@@ -162,8 +167,10 @@ namespace BRIVONEX.AsyncData
         public void PushArray(IEnumerable<PipeType> elements)
         {
             // This checks for emptiness on a separate enumerator, so the sequence is enumerated
-            // twice and must give the same items both times.
-            if (!elements.GetEnumerator().MoveNext()) return;
+            // twice and must give the same items both times. The probe is disposed, so a
+            // sequence that holds a resource, such as lines read from a file, releases it.
+            using (var probe = elements.GetEnumerator())
+                if (!probe.MoveNext()) return;
             lock (Data)
             {
                 bool hasData = false;
