@@ -187,7 +187,8 @@ namespace FlowBlockTagsOnline
                     fmt = @dynamic.Substring(p + 1);
                 }
                 // Enum.Parse is case-sensitive. An unknown name throws, and the catch turns that
-                // into a literal.
+                // into a literal; so does a number, which Enum.Parse would take.
+                if (!System.Enum.IsDefined(typeof(DataBlock), x.Trim())) return false;
                 var d = (DataBlock)System.Enum.Parse(typeof(DataBlock), x);
                 if (d == DataBlock.Date)
                 {

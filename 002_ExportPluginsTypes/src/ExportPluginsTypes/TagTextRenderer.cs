@@ -108,6 +108,9 @@ namespace ExportPluginsTypes
                     fmt = dynamic.Substring(dpos + 1);
                 }
 
+                // Only names count: Enum.Parse also takes a number, such as %5% in plain text.
+                if (!Enum.IsDefined(typeof(DataBlock), sdInd.Trim()))
+                    return false;
                 DataBlock td = (DataBlock)Enum.Parse(typeof(DataBlock), sdInd);
                 if (td == DataBlock.Date)
                 {
