@@ -23,12 +23,12 @@ namespace ExportPluginsTypes
         private Dictionary<string, string> othertemplates = new Dictionary<string, string>();
 
         /// <summary>
-        /// Escapes quotes and line breaks so the template fits in a single-quoted JS string; three
-        /// passes shrink runs of up to eight spaces to one.
+        /// Escapes backslashes, quotes and line breaks so the template fits in a single-quoted JS
+        /// string; three passes shrink runs of up to eight spaces to one.
         /// </summary>
         private string WrapTemplateToJs(string templatefile)
         {
-            return new StringBuilder(templatefile).Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r\n", "\\r\\n").Replace("  ", " ").Replace("  ", " ").Replace("  ", " ").Replace("\n", "\\n").ToString();            
+            return new StringBuilder(templatefile).Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r\n", "\\r\\n").Replace("  ", " ").Replace("  ", " ").Replace("  ", " ").Replace("\n", "\\n").ToString();            
         }
 
         /// <summary>

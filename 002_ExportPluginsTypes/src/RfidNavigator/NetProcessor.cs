@@ -88,9 +88,11 @@ namespace RfidNavigator
         {
             try
             {
-                Ping p = new Ping();
-                PingReply reply = p.Send(hostNameOrAddress, 1000);
-                return (reply.Status == IPStatus.Success);
+                using (Ping p = new Ping())
+                {
+                    PingReply reply = p.Send(hostNameOrAddress, 1000);
+                    return (reply.Status == IPStatus.Success);
+                }
             }
             catch
             {
@@ -105,9 +107,11 @@ namespace RfidNavigator
         {
             try
             {
-                Ping p = new Ping();
-                PingReply reply = p.Send(hostNameOrAddress, time);
-                return (reply.Status == IPStatus.Success);
+                using (Ping p = new Ping())
+                {
+                    PingReply reply = p.Send(hostNameOrAddress, time);
+                    return (reply.Status == IPStatus.Success);
+                }
             }
             catch
             {
