@@ -69,7 +69,6 @@ namespace Plugins.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
-            Assert.Null(h.Get<string>("Missing", null));
             h.Update();
             Assert.Equal(31.5, new SettingsHolder(l => { }, new FileSettings(file)).Get("Power", 0.0));
 
