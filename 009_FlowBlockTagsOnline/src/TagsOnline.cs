@@ -187,7 +187,8 @@ namespace FlowBlockTagsOnline
                     fmt = @dynamic.Substring(p + 1);
                 }
                 // Enum.Parse is case-sensitive. An unknown name throws, and the catch turns that
-                // into a literal.
+                // into a literal; so does a number, which Enum.Parse would take.
+                if (!System.Enum.IsDefined(typeof(DataBlock), x.Trim())) return false;
                 var d = (DataBlock)System.Enum.Parse(typeof(DataBlock), x);
                 if (d == DataBlock.Date)
                 {
@@ -329,10 +330,12 @@ namespace FlowBlockTagsOnline
                 holdreadsTime = new Dictionary<string, DateTime>();
             }
 
-            // Only groups whose last batch arrived within TimeoutMs before this call are returned.
-            var mindt = DateTime.Now.AddMilliseconds(-TimeoutMs);
+            // Only groups whose last batch arrived within TimeoutMs before this call are returned;
+            // a TimeoutMs of 0, the default, sets no limit. The template slots are shared by the
+            // block, so calls on different threads render one at a time.
+            var mindt = TimeoutMs > 0 ? DateTime.Now.AddMilliseconds(-TimeoutMs) : DateTime.MinValue;
             foreach (var kv in currreads.Where((kv) => times[kv.Key] > mindt))
-                Result[Result.Count.ToString()] = RenderTemplate(kv.Value);
+                lock (template) Result[Result.Count.ToString()] = RenderTemplate(kv.Value);
 
 
             return Result;
@@ -382,7 +385,7 @@ namespace FlowBlockTagsOnline
 
         private void ClearOld()
         {
-            var mindt = DateTime.Now.AddMilliseconds(-TimeoutMs);
+            var mindt = TimeoutMs > 0 ? DateTime.Now.AddMilliseconds(-TimeoutMs) : DateTime.MinValue;
             var lst = new List<string>();
             // Expired keys are collected first because removing from a Dictionary while
             // enumerating it throws.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ExportPluginsTypes;
 using FlowBlockFileLog;
 using FlowBlockLogAdd;
@@ -91,6 +92,16 @@ namespace Plugins.Tests
             Send(src, Read(src, "E2002"), Read(src, "5678"));
             Assert.Equal("E2002", yes.Epcs.Last());
             Assert.Equal(2, no.All.Length);
+
+            // Output 0 unlinked before any read was sent.
+            var fresh = new FMaskFilter().CreateBlock(5);
+            fresh.Init(cfg, Lic("MaskFilter"), null);
+            fresh.MapOutAdd(0, 3, 0, no.Put);
+            fresh.MapOutAdd(1, 4, 0, yes.Put);
+            fresh.MapOutDel(0, 3, 0);
+            src = Source(fresh);
+            Send(src, Read(src, "E2003"));
+            Assert.Equal("E2003", yes.Epcs.Last());
         }
 
         [Fact]
@@ -106,7 +117,7 @@ namespace Plugins.Tests
             try
             {
                 var block = new FWebPostExport().CreateBlock(2);
-                block.Init(Cfg("Template", url + "tags/%EPC%", "TemplateHead", "X-Ant: %Antenna%\nContent-Type: text/plain", "TemplateBody", "epc=%EPC%"), Lic("WebPostExport"), null);
+                block.Init(Cfg("Template", url + "tags/%EPC%", "TemplateHead", "X-Ant: %Antenna%\n\nContent-Type: text/plain\n", "TemplateBody", "epc=%EPC%"), Lic("WebPostExport"), null);
                 var src = Source(block);
                 var got = http.GetContextAsync();
                 Send(src, Read(src, "E1", 2));
@@ -148,6 +159,48 @@ namespace Plugins.Tests
             Assert.Equal("OK", got["Result"]);
             Assert.Equal(new[] { "E1@2 03:04 1", "E2@1 03:04 1" }, got.Where(kv => kv.Key != "Result").Select(kv => kv.Value).OrderBy(v => v));
             Assert.Single(block.ExecProc("GetAndClear", new Dictionary<string, string>()));
+
+            // Without TimeoutMs no group is too old.
+            block = new FTagsOnline().CreateBlock(3);
+            block.Init(Cfg("Template", "%EPC%"), Lic("TagsOnline"), null);
+            src = Source(block);
+            Send(src, Read(src, "E3"));
+            Assert.Equal("E3", block.ExecProc("GetAndClear", new Dictionary<string, string>())["1"]);
+        }
+
+        class SlowText
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+
+            public override string ToString()
+            {
+                Entered.Set();
+                Go.Wait(3000);
+                return "x";
+            }
+        }
+
+        [Fact]
+        public void TagsOnlineConcurrentGetAndClearRenderEachItsOwnRead()
+        {
+            var block = new FTagsOnline().CreateBlock(2);
+            block.Init(Cfg("Template", "%EPC% %SrcObj:k%", "TimeoutMs", 60000), Lic("TagsOnline"), null);
+            var src = Source(block);
+            var slow = new SlowText();
+            var first = Read(src, "E1");
+            first.objectSource = new Dictionary<string, object> { { "k", slow } };
+            Send(src, first);
+            var a = Task.Factory.StartNew(() => block.ExecProc("GetAndClear", new Dictionary<string, string>())["1"], TaskCreationOptions.LongRunning);
+            // The first call is rendering E1 when the second call starts.
+            Assert.True(slow.Entered.Wait(3000));
+            var second = Read(src, "E2");
+            second.objectSource = new Dictionary<string, object> { { "k", "y" } };
+            Send(src, second);
+            var b = Task.Factory.StartNew(() => block.ExecProc("GetAndClear", new Dictionary<string, string>())["1"], TaskCreationOptions.LongRunning);
+            b.Wait(500);
+            slow.Go.Set();
+            Assert.Equal("E1 x", a.Result);
+            Assert.Equal("E2 y", b.Result);
         }
 
         (IFlowBlock, IRfidPortalReader, Sink) TimeFilter(params object[] cfg)

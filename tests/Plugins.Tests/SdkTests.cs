@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using BRIVONEX.AsyncData;
 using BRIVONEX.Settings;
@@ -46,6 +48,47 @@ namespace Plugins.Tests
             Assert.Equal(3, lines[0].Get("fromblock", -1));
             Assert.Equal("0", again.Get("EventsFlow_Lines_0__DBID", ""));
             Assert.Equal(new[] { 3 }, again.GetSub("EventsFlow").GetSimpleArr("Lines", "fromblock", -1));
+        }
+
+        [Fact]
+        public void SettingsKeepDoublesAcrossCulturesAndSkipComments()
+        {
+            var file = Path.Combine(Dir, "config.xml");
+            // Old was written by an earlier Set on a machine with a comma decimal culture.
+            File.WriteAllText(file, "<SettingsData><!-- by hand --><Old>2,5</Old></SettingsData>");
+            var h = new SettingsHolder(l => { }, new FileSettings(file));
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                h.Set("Power", 31.5);
+                Assert.Equal(31.5, h.Get("Power", 0.0));
+                Assert.Equal(2.5, h.Get("Old", 0.0));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            h.Update();
+            Assert.Equal(31.5, new SettingsHolder(l => { }, new FileSettings(file)).Get("Power", 0.0));
+
+            string saved = null;
+            new SettingsHolder(l => { }, new COMStoredSettings(1, i => "<SettingsData><!-- by hand --><A>1</A></SettingsData>", (i, xml) => saved = xml));
+            Assert.Equal("<SettingsData><A>1</A></SettingsData>", saved);
+        }
+
+        [Fact]
+        public void ProcessablePipeSignalsProcessedOnlyWhenNothingIsQueuedOrOut()
+        {
+            var pipe = new AsyncProcessablePipe<string>();
+            pipe.PushArray(new[] { "a", "b" });
+            Assert.Equal("a", pipe.Pop());
+            pipe.ProcessedOne();
+            // "b" is still queued.
+            var waiting = Task.Factory.StartNew(() => pipe.WaitForProcessed(), TaskCreationOptions.LongRunning);
+            Assert.False(waiting.Wait(200));
+            pipe.Clear();
+            Assert.True(waiting.Wait(3000));
         }
 
         [Fact]
