@@ -1,5 +1,10 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using ObbeRen.api;
+using ObbeRen.sdk;
 using Xunit;
 
 namespace ObbeRen.Tests
@@ -73,6 +78,29 @@ namespace ObbeRen.Tests
                 Answer(Command.Get_Current_Device_Transmit_Power, 0x01, 0x02, 0x0B, 0xB8, 0x07, 0xD0)).Item2;
             Assert.Equal(30.0, pwr.Powers[0].ReadPowerDbm, 3);
             Assert.Equal(20.0, pwr.Powers[0].WritePowerDbm, 3);
+        }
+
+        [Fact]
+        public async Task ReaderTakesASlowAnswerSplitOverTwoSegments()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var reader = new RfidReader("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port, TimeSpan.FromSeconds(2), false, "");
+            reader.Connect();
+            using (var device = listener.AcceptSocket())
+            {
+                var id = Task.Run(() => reader.GetDeviceID());
+                device.Receive(new byte[64]);
+                var answer = Answer(Command.Get_Module_Id, 0x0B, 0xBE, 0x12, 0x34);
+                // Later than the 200 ms default wait, well within the 2 s timeout.
+                Thread.Sleep(500);
+                device.Send(answer, 3, SocketFlags.None);
+                Thread.Sleep(100);
+                device.Send(answer, 3, answer.Length - 3, SocketFlags.None);
+                Assert.Equal("0B-BE-12-34", await id);
+            }
+            reader.Disconnect();
+            listener.Stop();
         }
 
         [Theory]

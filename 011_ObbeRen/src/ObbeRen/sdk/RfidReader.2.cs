@@ -565,10 +565,9 @@ namespace ObbeRen.sdk
                 if (!_isConnected)
                     throw new RfidException(FailType.NotConnected);
             }
-            // The ?? operator binds more loosely than +, so this is (_timeout + wait) ??
-            // defaultWait. When wait is null, the sum is null and the wait is only defaultWait
-            // (200 ms), not _timeout + 200 ms. When wait is given, the wait is _timeout + wait.
-            var resLen = frames.GetFrameSingleAns(cmd, _timeout + wait ?? defaultWait);
+            // The wait is _timeout plus the given wait, or plus defaultWait (200 ms) when none is
+            // given.
+            var resLen = frames.GetFrameSingleAns(cmd, _timeout + (wait ?? defaultWait));
             if (resLen == null)
                 throw new RfidException(FailType.EmptyRead);
             
@@ -644,10 +643,12 @@ namespace ObbeRen.sdk
         private byte[] readBytes(int cnt)
         {
             byte[] b = new byte[cnt];
-            int readed;
+            int readed = 0, got;
             try
             {
-                readed = _sender.Receive(b, cnt, SocketFlags.None);
+                do
+                    readed += got = _sender.Receive(b, readed, cnt - readed, SocketFlags.None);
+                while (got > 0 && readed < cnt);
             }
             catch (Exception ex)
             {
@@ -657,8 +658,9 @@ namespace ObbeRen.sdk
             if (readed == 0)
                 throw new RfidException(FailType.EmptyRead);
 
-            // Receive may return fewer bytes than asked even when more are on the way, and this is
-            // treated as a failed frame.
+            // Receive may return fewer bytes than asked while more are on the way, so it is called
+            // again until the frame part is complete; only a connection closed mid-frame leaves it
+            // short.
             if (readed != b.Length)
                 throw new RfidException(FailType.FrameSendFail);
 
