@@ -73,6 +73,15 @@ namespace ObbeRen.Tests
             Assert.NotEqual(RunStates.Connected, reader.Status());
         }
 
+        [Fact]
+        public void BlockRefusedByThePluginLicenceStillHasACaption()
+        {
+            var block = new ReaderObbeRen.ObbeRen(3);
+            block.Init(null, x => false, null);
+            Assert.Equal("Unknown", block.Caption());
+            block.OnDelete();
+        }
+
         class Lines : TextWriter
         {
             readonly List<string> all = new List<string>();

@@ -65,8 +65,8 @@ namespace ReaderObbeRen
         public override void Init(ISettingsHolder cfg, Func<string, bool> licCheck, IFlowBlockController controller)
         {
             lic = licCheck;
-            // Without a licence, settings stays null, and ReconnectReader, Caption and
-            // DoCheckAlive would then fail on it.
+            // Without a licence, settings stays null, and ReconnectReader and DoCheckAlive would
+            // then fail on it; Caption gives "Unknown".
             if (!lic("ObbeRen"))
                 return;
 
@@ -308,10 +308,11 @@ namespace ReaderObbeRen
             {
 
                 // This waits until a connection is running. rfidReader can still be nulled by
-                // Disconnect between this check and the next line.
+                // Disconnect between this check and the next line; a missing reader counts as
+                // just read.
                 while (RunState != RunStates.Runned)
                     Thread.Sleep(500);
-                var lastRead = rfidReader.LastRead;
+                var lastRead = rfidReader?.LastRead ?? DateTime.UtcNow;
 
                 // If no tag has been read for more than 15 s, the connection is rebuilt in place.
                 // Full setup is repeated at most every 2 minutes, so quiet periods don't re-send
@@ -473,7 +474,7 @@ namespace ReaderObbeRen
 
         public override string Caption()
         {
-            return settings.Get("Name", "Unknown");
+            return settings?.Get("Name", "Unknown") ?? "Unknown";
         }
 
         public override int InCount()
