@@ -451,9 +451,11 @@ namespace ReaderImpinj220
 
             foreach (Tag t in report) {
                 // The reader numbers antenna ports from 1, while outputs are indexed from 0. Reads
-                // on ports that are not mapped to an output are skipped.
+                // on ports that are not mapped to an output are skipped, and with FastID on, so are
+                // reads without a TID.
                 int aport = t.AntennaPortNumber - 1;
                 if (!IsMappedOut(aport)) continue;
+                if (IsFastID && (!t.IsFastIdPresent)) continue;
 
                 TagReadInfo r = new TagReadInfo {
                     DateRead = RecDate,

@@ -154,11 +154,11 @@ namespace Impinj.OctaneSdk
         public ushort AntennaPortNumber;
         public double PeakRssiInDbm;
 
-        /// <summary>Parses the device's "EPC,TID,ANTENNA,RSSI" ("-" for a field not reported).</summary>
+        /// <summary>Parses the device's "EPC,TID,ANTENNA,RSSI" ("-" for a field not reported; no TID leaves Tid null).</summary>
         internal static Tag Parse(string text)
         {
             var f = text.Split(',');
-            var t = new Tag { Epc = TagData.FromHexString(f[0]), Tid = TagData.FromHexString("") };
+            var t = new Tag { Epc = TagData.FromHexString(f[0]) };
             if (f[1] != "-") { t.Tid = TagData.FromHexString(f[1]); t.IsFastIdPresent = true; }
             if (f[2] != "-") t.AntennaPortNumber = ushort.Parse(f[2], CultureInfo.InvariantCulture);
             if (f[3] != "-") t.PeakRssiInDbm = double.Parse(f[3], CultureInfo.InvariantCulture);

@@ -36,6 +36,8 @@ namespace Impinj.Tests
         public void R220_FedTagsReachTheirAntennasOutputWithTidAndRssi()
         {
             StartDevice("Speedway R220", 2);
+            // A tag without a TID in the same batch is dropped; the others still arrive.
+            feed.Add("E20000000000000000000009 - 2 -70");
             feed.Add("E20000000000000000000001 E2801100000000000000AAAA 1 -50");
             feed.Add("E20000000000000000000002 E2801100000000000000BBBB 2 -61.5");
             var reader = Run("impinj220", x => true, 1, "AutoStopDuration", 200,
