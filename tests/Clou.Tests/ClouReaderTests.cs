@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using DeviceStandIn;
 using ExportPluginsTypes;
 using Xunit;
@@ -52,6 +53,18 @@ namespace Clou.Tests
             Assert.Equal("E20000000000000000000008", t.Epc);
             Assert.Equal(8, t.AntennaPort);
             Assert.Equal("00001111AAAABBBB", t.stringSource["Reserved"]);
+        }
+
+        [Fact]
+        public void C8_OneSecondPulseIsTwoHalfSecondCycles()
+        {
+            var rdr = Run("ClouCL7206C8", x => true, 0, "TcpPort", device.Port, "AntennaPower1", 30);
+            Assert.True(WaitFor(() => rdr.Status() == RunStates.Connected));
+            rdr.GetType().GetMethod("PulseGpo", new[] { typeof(int), typeof(TimeSpan) }).Invoke(rdr, new object[] { 1, TimeSpan.FromSeconds(1) });
+            // The reset at connect, then the low of each of the first two cycles.
+            Assert.True(WaitFor(() => device.Received.Count(c => c == "GPO 1=0") == 3));
+            Thread.Sleep(700);
+            Assert.Equal(2, device.Received.Count(c => c == "GPO 1=1"));
         }
 
         [Theory]
