@@ -319,7 +319,9 @@ namespace ReaderObbeRen
                 // configuration on every cycle.
                 if (DateTime.UtcNow - lastRead > periodMax)
                 {
+                    // rootlock too, so a GPO pulse or Disconnect never sees a half-replaced reader.
                     lock (this)
+                    lock (rootlock)
                     {
                         // RunState is checked again under the lock, because another thread may
                         // have stopped the reader after the first check.
@@ -393,8 +395,9 @@ namespace ReaderObbeRen
                     }
                     Thread.Sleep(readPeriod);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    OnLog("Fail to send tags! err:" + ex.Message);
                     Thread.Sleep(2000);
                 }
 

@@ -201,10 +201,11 @@ namespace ObbeRen.sdk
                     }
                     catch (RfidException ex)
                     {
+                        // Nothing to read from a readable socket: the device closed the connection.
                         if (ex.Fail == FailType.EmptyRead)
                         {
-                            Thread.Sleep(50);
-                            continue;
+                            onConnectionLost();
+                            break;
                         }
 
                         //fatal err
@@ -357,8 +358,11 @@ namespace ObbeRen.sdk
                 SendCmd(Command.Continuous_Tag_Search, new ContinuousTagSearchParams(0), true);
                 Console.WriteLine(DateTime.Now.ToString("HH: mm:ss.fff") + "\tResumeInv End");
             }
-            catch
+            catch (RfidException ex)
             {
+                // The search did not restart, so inventory is marked stopped.
+                onReadErr(ex);
+                StopInventory();
             }
         }
 
@@ -608,10 +612,11 @@ namespace ObbeRen.sdk
                 if (!_isConnected)
                     return new Tuple<byte[], bool>(null, true);
 
-                // Returns (null, true) when nothing is buffered, which makes the receive loop
-                // sleep 50 ms. The whole frame is read under _rootLock, so Send calls wait while a
-                // frame is being received.
-                if (_sender.Available == 0)
+                // Returns (null, true) when nothing is buffered and the socket is open, which makes
+                // the receive loop sleep 50 ms; a socket closed by the device reads 0 bytes below.
+                // The whole frame is read under _rootLock, so Send calls wait while a frame is
+                // being received.
+                if (_sender.Available == 0 && !_sender.Poll(0, SelectMode.SelectRead))
                     return new Tuple<byte[], bool>(null, true);
                 var b1 = readBytes(1);
                 // A byte other than the 0xC8 0x8C header is consumed and dropped, and the result
