@@ -360,7 +360,9 @@ namespace ReaderClouCL7206C2
 
                 InitReader2(conID, settings);
                 // needAlive is set only after full success. Only after that does DoCheckAlive
-                // start probing and refresh LastAliveMessage.
+                // start probing and refresh LastAliveMessage, which the good connect refreshes
+                // first.
+                lock (alivelock) LastAliveMessage = DateTime.Now;
                 needAlive.Set();
                 RunState = RunStates.Connected;
 
@@ -693,8 +695,9 @@ namespace ReaderClouCL7206C2
 
 
                 }
-                catch
+                catch (Exception ex)
                 {
+                    OnLog(String.Format("Pilse GPO {0} fail: {1}", GpoId, ex.Message));
                 }
                 finally
                 {

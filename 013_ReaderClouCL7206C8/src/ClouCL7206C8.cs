@@ -171,8 +171,9 @@ namespace ReaderClouCL7206C8
                 // Runs only after the licence check passes, so an unlicensed reader never starts
                 // inventory.
                 InitReader2(conID, settings);
-                // Alive probing starts only once setup has fully succeeded. Any failure resets it,
-                // which blocks DoCheckAlive again.
+                // Alive probing starts only once setup has fully succeeded, from a fresh
+                // LastAliveMessage. Any failure resets it, which blocks DoCheckAlive again.
+                lock (alivelock) LastAliveMessage = DateTime.Now;
                 needAlive.Set();
 
                 RunState = RunStates.Connected;
@@ -409,7 +410,7 @@ namespace ReaderClouCL7206C8
                         }
                     }
                 }
-                catch { return; }
+                catch (Exception ex) { OnLog(string.Format("Pilse GPO {0} fail: {1}", GpoId, ex.Message)); }
                 finally { Monitor.Exit(gpoLock); }
             });
         }
