@@ -58,8 +58,8 @@ namespace ReaderImpinj220
         public Impinj220(int BlockId) {
             this.BlockIndex = BlockId;
 
-            // The aggregator thread starts in the constructor and loops for the life of the
-            // process. It is a background thread so it does not block shutdown.
+            // The aggregator thread starts in the constructor and loops until OnDelete. It is a
+            // background thread so it does not block shutdown.
             tagAggregator = new Thread(DoReceiveGroupTags);
             tagAggregator.IsBackground = true;
             tagAggregator.Name = "Impinj220 tagAggregator";
@@ -85,8 +85,12 @@ namespace ReaderImpinj220
                     // Queued results are collected every 200 ms and forwarded as one batch. After
                     // an error the loop waits 2 s and keeps running.
                     Thread.Sleep(200);
-                } catch { Thread.Sleep(2000); }
+                } catch (Exception E) { OnLog("Error on parsing: " + E.Message); Thread.Sleep(2000); }
             }
+        }
+
+        public override void OnDelete() {
+            tagAggregator.Abort();
         }
 
         public override void Init(ISettingsHolder settings, Func<string, bool> licCheck, IFlowBlockController controller) {

@@ -66,7 +66,7 @@ namespace ReaderImpinj420
         /// <summary>
         /// Reserved-read results are queued by TagOpComplete and drained here roughly every 200 ms.
         /// Each batch is processed under rootlock, like the batches from OnTagsReported. On any
-        /// error the loop waits 2 s and keeps running, so this background thread never ends.
+        /// error the loop logs it, waits 2 s and keeps running, until OnDelete ends the thread.
         /// </summary>
         protected void DoReceiveGroupTags()
         {
@@ -84,11 +84,17 @@ namespace ReaderImpinj420
                         }
                     Thread.Sleep(200);
                 }
-                catch
+                catch (Exception E)
                 {
+                    OnLog("Error on parsing: " + E.Message);
                     Thread.Sleep(2000);
                 }
             }
+        }
+
+        public override void OnDelete()
+        {
+            tagAggregator.Abort();
         }
         /// <summary>
         /// The Get calls with defaults store each key's default and seed antenna names; Update
