@@ -360,8 +360,7 @@ namespace ReaderClouCL7206C2
 
                 InitReader2(conID, settings);
                 // needAlive is set only after full success. Only after that does DoCheckAlive
-                // start probing and refresh LastAliveMessage, which the good connect refreshes
-                // first.
+                // start probing and refresh LastAliveMessage; the good connect refreshes it first.
                 lock (alivelock) LastAliveMessage = DateTime.Now;
                 needAlive.Set();
                 RunState = RunStates.Connected;
