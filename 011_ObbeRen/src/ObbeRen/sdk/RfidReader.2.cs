@@ -201,10 +201,11 @@ namespace ObbeRen.sdk
                     }
                     catch (RfidException ex)
                     {
+                        // Nothing to read from a readable socket: the device closed the connection.
                         if (ex.Fail == FailType.EmptyRead)
                         {
-                            Thread.Sleep(50);
-                            continue;
+                            onConnectionLost();
+                            break;
                         }
 
                         //fatal err
@@ -357,8 +358,11 @@ namespace ObbeRen.sdk
                 SendCmd(Command.Continuous_Tag_Search, new ContinuousTagSearchParams(0), true);
                 Console.WriteLine(DateTime.Now.ToString("HH: mm:ss.fff") + "\tResumeInv End");
             }
-            catch
+            catch (RfidException ex)
             {
+                // The search did not restart, so inventory is marked stopped.
+                onReadErr(ex);
+                StopInventory();
             }
         }
 
@@ -565,10 +569,9 @@ namespace ObbeRen.sdk
                 if (!_isConnected)
                     throw new RfidException(FailType.NotConnected);
             }
-            // The ?? operator binds more loosely than +, so this is (_timeout + wait) ??
-            // defaultWait. When wait is null, the sum is null and the wait is only defaultWait
-            // (200 ms), not _timeout + 200 ms. When wait is given, the wait is _timeout + wait.
-            var resLen = frames.GetFrameSingleAns(cmd, _timeout + wait ?? defaultWait);
+            // The wait is _timeout plus the given wait, or plus defaultWait (200 ms) when none is
+            // given.
+            var resLen = frames.GetFrameSingleAns(cmd, _timeout + (wait ?? defaultWait));
             if (resLen == null)
                 throw new RfidException(FailType.EmptyRead);
             
@@ -609,10 +612,11 @@ namespace ObbeRen.sdk
                 if (!_isConnected)
                     return new Tuple<byte[], bool>(null, true);
 
-                // Returns (null, true) when nothing is buffered, which makes the receive loop
-                // sleep 50 ms. The whole frame is read under _rootLock, so Send calls wait while a
-                // frame is being received.
-                if (_sender.Available == 0)
+                // Returns (null, true) when nothing is buffered and the socket is open, which makes
+                // the receive loop sleep 50 ms; a socket closed by the device reads 0 bytes below.
+                // The whole frame is read under _rootLock, so Send calls wait while a frame is
+                // being received.
+                if (_sender.Available == 0 && !_sender.Poll(0, SelectMode.SelectRead))
                     return new Tuple<byte[], bool>(null, true);
                 var b1 = readBytes(1);
                 // A byte other than the 0xC8 0x8C header is consumed and dropped, and the result
@@ -644,10 +648,12 @@ namespace ObbeRen.sdk
         private byte[] readBytes(int cnt)
         {
             byte[] b = new byte[cnt];
-            int readed;
+            int readed = 0, got;
             try
             {
-                readed = _sender.Receive(b, cnt, SocketFlags.None);
+                do
+                    readed += got = _sender.Receive(b, readed, cnt - readed, SocketFlags.None);
+                while (got > 0 && readed < cnt);
             }
             catch (Exception ex)
             {
@@ -657,8 +663,9 @@ namespace ObbeRen.sdk
             if (readed == 0)
                 throw new RfidException(FailType.EmptyRead);
 
-            // Receive may return fewer bytes than asked even when more are on the way, and this is
-            // treated as a failed frame.
+            // Receive may return fewer bytes than asked while more are on the way, so it is called
+            // again until the frame part is complete; only a connection closed mid-frame leaves it
+            // short.
             if (readed != b.Length)
                 throw new RfidException(FailType.FrameSendFail);
 
