@@ -260,7 +260,7 @@ namespace BRIVONEX.AsyncData
         /// <remarks>Do not pass in foreach, it will wait while pipe is empty</remarks>
         public IEnumerator<PipeType> GetEnumerator()
         {
-            return new _enumerate(this);
+            return new PipeEnumerator(this);
         }
 
         #endregion
@@ -277,13 +277,13 @@ namespace BRIVONEX.AsyncData
         /// Endless enumerator: MoveNext always returns true and blocks on Pop, so a foreach only
         /// ends by break or exception.
         /// </summary>
-        private class _enumerate : IEnumerator<PipeType>
+        private class PipeEnumerator : IEnumerator<PipeType>
         {
-            private AsyncPipe<PipeType> _items;
+            private AsyncPipe<PipeType> pipe;
             private PipeType current;
-            public _enumerate(AsyncPipe<PipeType> pipe)
+            public PipeEnumerator(AsyncPipe<PipeType> pipe)
             {
-                _items = pipe;
+                this.pipe = pipe;
             }
             #region IEnumerator<PipeType> Membres
 
@@ -312,7 +312,7 @@ namespace BRIVONEX.AsyncData
 
             public bool MoveNext()
             {
-                current = _items.Pop();
+                current = pipe.Pop();
                 return true;
             }
 

@@ -332,7 +332,7 @@ namespace BRIVONEX.AsyncData
         /// <remarks>Do not pass in foreach, it will wait while pipe is empty</remarks>
         public IEnumerator<PipeType> GetEnumerator()
         {
-            return new _enumerate(this);
+            return new PipeEnumerator(this);
         }
 
         #endregion
@@ -349,13 +349,13 @@ namespace BRIVONEX.AsyncData
         /// Endless enumerator: MoveNext always returns true and blocks on Pop, so a foreach over
         /// the pipe only ends by break or exception.
         /// </summary>
-        private class _enumerate : IEnumerator<PipeType>
+        private class PipeEnumerator : IEnumerator<PipeType>
         {
-            private AsyncProcessablePipe<PipeType> _items;
+            private AsyncProcessablePipe<PipeType> pipe;
             private PipeType current;
-            public _enumerate(AsyncProcessablePipe<PipeType> pipe)
+            public PipeEnumerator(AsyncProcessablePipe<PipeType> pipe)
             {
-                _items = pipe;
+                this.pipe = pipe;
             }
             private bool HasCurrent = false;
             #region IEnumerator<PipeType> Membres
@@ -388,9 +388,9 @@ namespace BRIVONEX.AsyncData
                 // The item returned by the previous MoveNext is reported as processed when the
                 // next one is requested, so the last item is not reported when enumeration stops.
                 if (HasCurrent)
-                    _items.ProcessedOne();
+                    pipe.ProcessedOne();
                 HasCurrent = true;
-                current = _items.Pop();
+                current = pipe.Pop();
                 return true;
             }
 
