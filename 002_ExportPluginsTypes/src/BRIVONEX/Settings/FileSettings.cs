@@ -50,7 +50,7 @@ namespace BRIVONEX.Settings
 
                     XmlWriterSettings xmlWriterSettings = new XmlWriterSettings { NewLineChars = "\r\n", Indent = true, IndentChars = "    " };
                     // FileMode.Create truncates any existing file.
-                    var sw = new FileStream(@file, FileMode.Create);
+                    var sw = new FileStream(file, FileMode.Create);
                     xmlWriter = XmlWriter.Create(sw, xmlWriterSettings);
                     doc.Save(xmlWriter);
                     sw.Flush();

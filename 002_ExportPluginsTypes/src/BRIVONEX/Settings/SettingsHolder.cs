@@ -99,7 +99,7 @@ namespace BRIVONEX.Settings
                 reader = store.Load();
                 // A fixed snapshot has already replaced the dictionary inside Load, and host-callback
                 // storage has merged its XML there, so no XML is parsed for them.
-                if (store as FixedSettings != null || store as COMStoredSettings != null) return;
+                if (store is FixedSettings || store is COMStoredSettings) return;
                 if (reader == null) OnLog("Error: Cannot load settings (file not found)");
                 XmlDocument doc = new XmlDocument();
                 doc.Load(reader);
