@@ -38,9 +38,9 @@ namespace ExportPluginsTypes
         protected void UncompressResources(Stream assembly_res)
         {
             files = new Dictionary<string, byte[]>();
-            using (ZipFile jsonold = ZipFile.Read(assembly_res))
+            using (ZipFile zip = ZipFile.Read(assembly_res))
             {                
-                foreach (var file in jsonold)
+                foreach (var file in zip)
                 {
                     if (file.IsDirectory)
                         continue;
@@ -100,20 +100,20 @@ namespace ExportPluginsTypes
         /// </summary>
         private void processDynamics(string filename, byte[] filedata)
         {
-            var newF = filename.Replace("parts/","");
+            var partname = filename.Replace("parts/","");
             var str = Encoding.UTF8.GetString(filedata);
             
-            switch (newF)
+            switch (partname)
             {
                 case "main.hbs": maintemplate = WrapTemplateToJs(str);                                                              break;
                 case "all.css" : csspart = str;                                                                                     break;
                 case "temp.js":  jstemplate = str;                                                                                  break;
-                default        : if (newF.StartsWith("sub")) subtemplates[newF.Replace(".hbs","")] = WrapTemplateToJs(str);          
+                default        : if (partname.StartsWith("sub")) subtemplates[partname.Replace(".hbs","")] = WrapTemplateToJs(str);          
                                  else 
                                  {
-                                     if(!newF.EndsWith(".hbs"))
+                                     if(!partname.EndsWith(".hbs"))
                                          throw new Exception("BrokenPart");
-                                     othertemplates[newF.Replace(".hbs", "")] = WrapTemplateToJs(str);                              
+                                     othertemplates[partname.Replace(".hbs", "")] = WrapTemplateToJs(str);                              
                                  }
                                  break;
             }   

@@ -101,18 +101,18 @@ namespace ExportPluginsTypes
             try
             {
                 int dpos = dynamic.IndexOf(':');
-                string sdInd = dynamic;
+                string name = dynamic;
                 if (dpos > 0)
                 {
-                    sdInd = dynamic.Substring(0, dpos);
+                    name = dynamic.Substring(0, dpos);
                     fmt = dynamic.Substring(dpos + 1);
                 }
 
                 // Only names count: Enum.Parse also takes a number, such as %5% in plain text.
-                if (!Enum.IsDefined(typeof(DataBlock), sdInd.Trim()))
+                if (!Enum.IsDefined(typeof(DataBlock), name.Trim()))
                     return false;
-                DataBlock td = (DataBlock)Enum.Parse(typeof(DataBlock), sdInd);
-                if (td == DataBlock.Date)
+                DataBlock field = (DataBlock)Enum.Parse(typeof(DataBlock), name);
+                if (field == DataBlock.Date)
                 {
                     // Date gets a default format when none is given; a bad custom format throws
                     // here and the field stays literal.
@@ -120,17 +120,16 @@ namespace ExportPluginsTypes
                         fmt = "yyyy.MM.dd HH:mm:ss";
                     else
                     {
-                        var datpr = DateTime.Now.ToString(fmt);                        
-                        Console.WriteLine(datpr);
+                        Console.WriteLine(DateTime.Now.ToString(fmt));
                     }
                 }
                 
-                if (fmtonly.Contains(td) && fmt == "")
+                if (fmtonly.Contains(field) && fmt == "")
                     return false;
 
-                if (!dataPos.ContainsKey(td))
-                    dataPos[td] = new List<int>();
-                dataPos[td].Add(pos);
+                if (!dataPos.ContainsKey(field))
+                    dataPos[field] = new List<int>();
+                dataPos[field].Add(pos);
                 return true;
             }
             catch
@@ -172,34 +171,34 @@ namespace ExportPluginsTypes
             return string.Join("",template);            
         }
 
-        private void FromValueFill(DataBlock temp, string val)
+        private void FromValueFill(DataBlock field, string val)
         {
-            foreach (var i in dataPos[temp])
+            foreach (var i in dataPos[field])
                 template[i] = val;
         }
 
         /// <summary>
         /// Each field gets the value in its own format, e.g. %Date:HH:mm% beside %Date%.
         /// </summary>
-        private void FromFormatFill(DataBlock temp, IFormattable val)
+        private void FromFormatFill(DataBlock field, IFormattable val)
         {
-            foreach (var i in dataPos[temp])
+            foreach (var i in dataPos[field])
                 template[i] = val.ToString(formats[i], null);
         }
 
         /// <summary>
         /// A missing dictionary or key renders as a fixed placeholder text.
         /// </summary>
-        private void FromSourceFill<T>(TagReadInfo read, DataBlock temp, Dictionary<string, T> data)
+        private void FromSourceFill<T>(TagReadInfo read, DataBlock field, Dictionary<string, T> data)
         {            
             if (data == null)
             {
-                foreach (var i in dataPos[temp])            
+                foreach (var i in dataPos[field])            
                     template[i] = "нет данных";
             }
             else
             {
-                foreach (var i in dataPos[temp])
+                foreach (var i in dataPos[field])
                 {
                     var inds = formats[i];                    
                     if (!data.ContainsKey(inds))
