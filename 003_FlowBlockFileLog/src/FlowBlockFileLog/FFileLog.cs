@@ -12,8 +12,7 @@ namespace FlowBlockFileLog
             // Unpacking of the embedded static.zip is skipped when Inited is already true.
             if (Inited)
                 return;
-            Stream s1 = typeof(FFileLog).Assembly.GetManifestResourceStream("FlowBlockFileLog.Res.static.zip");
-            UncompressResources(s1);
+            UncompressResources(typeof(FFileLog).Assembly.GetManifestResourceStream("FlowBlockFileLog.Res.static.zip"));
         }
 
         public override ExportPluginsTypes.IFlowBlock CreateBlock(int BlockId)

@@ -73,8 +73,7 @@ namespace FlowBlockFileLog
                 foreach (var read in reads)
                 {
                     // One line per read; an empty list writes nothing.
-                    var str = render.Process(read);
-                    logger.Add(str);
+                    logger.Add(render.Process(read));
                 }
             }
         }
