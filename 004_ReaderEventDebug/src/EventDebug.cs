@@ -11,8 +11,7 @@ namespace ReaderEventDebug
         {
             if (Inited) //dual load not supported
                 return;
-            var st = typeof(FEventDebug).Assembly.GetManifestResourceStream("ReaderEventDebug.Res.static.zip");
-            UncompressResources(st);
+            UncompressResources(typeof(FEventDebug).Assembly.GetManifestResourceStream("ReaderEventDebug.Res.static.zip"));
         }
 
         public override ExportPluginsTypes.IRfidPortalReader CreateReader(int BlockId)
@@ -31,7 +30,7 @@ namespace ReaderEventDebug
         private int BlockIndex;
 
         private BRIVONEX.Settings.ISettingsHolder settings;
-        System.Threading.Thread read;
+        System.Threading.Thread readThread;
 
         Func<string, bool> lic;
 
@@ -39,15 +38,15 @@ namespace ReaderEventDebug
         /// <summary>
         /// Usecase :  run in RAM many tags without any data trasnfers 
         /// </summary>
-        BRIVONEX.AsyncData.AsyncPipe<postread> data = new BRIVONEX.AsyncData.AsyncPipe<postread>();
+        BRIVONEX.AsyncData.AsyncPipe<PostedRead> data = new BRIVONEX.AsyncData.AsyncPipe<PostedRead>();
         public EventDebug(int BlockId)
         {
             BlockIndex = BlockId;
             // Started before Init, so reads can be routed before settings are loaded; a background
             // thread does not keep the process alive.
-            read = new System.Threading.Thread(BgRead);
-            read.IsBackground = true;
-            read.Start();
+            readThread = new System.Threading.Thread(BgRead);
+            readThread.IsBackground = true;
+            readThread.Start();
         }
 
         public override void Init(BRIVONEX.Settings.ISettingsHolder settings, Func<string, bool> licCheck, ExportPluginsTypes.IFlowBlockController controller)
@@ -82,7 +81,7 @@ namespace ReaderEventDebug
                 {
                     // A missing EPC or Port key, or a non-numeric Port, throws here and nothing is
                     // queued.
-                    data.Push(new postread()
+                    data.Push(new PostedRead()
                     {
                         EPC = p["EPC"],
                         Port =int.Parse(p["Port"])
@@ -130,20 +129,20 @@ namespace ReaderEventDebug
             }
         }
 
-        void ProcessData(postread []reads)
+        void ProcessData(PostedRead []reads)
         {
 
             foreach (var tag in reads)  
             {
                 
-                int i = tag.Port;
+                int port = tag.Port;
                 // A read whose port has no mapped output is dropped without a log entry.
-                if (IsMappedOut(i))//check out is allowed to route
+                if (IsMappedOut(port))//check out is allowed to route
                 {
                     ExportPluginsTypes.TagReadInfo t = new ExportPluginsTypes.TagReadInfo()
                     {
                         DateRead = DateTime.Now,
-                        AntennaPort = i + 1,
+                        AntennaPort = port + 1,
                         ReaderBlockId = BlockIndex,
                         Rssi = double.NaN,
                         Epc = tag.EPC,
@@ -151,7 +150,7 @@ namespace ReaderEventDebug
                         Tid = "",
                         reader = this
                     };
-                    SendToOut(i, t);
+                    SendToOut(port, t);
                 }
             }
 
@@ -167,7 +166,7 @@ namespace ReaderEventDebug
             return 4;
         }
 
-        class postread
+        class PostedRead
         {
             public string EPC;
             public int Port;

@@ -17,8 +17,7 @@ namespace ReaderDemo
 			if(Inited)
 				return;
 			
-			Stream s = typeof(FDemo).Assembly.GetManifestResourceStream ("ReaderDemo.Res.static.zip");
-			UncompressResources( s);
+			UncompressResources(typeof(FDemo).Assembly.GetManifestResourceStream ("ReaderDemo.Res.static.zip"));
 		}
 
 
@@ -36,17 +35,17 @@ namespace ReaderDemo
 	public class Demo : ARfidPortalReader
 	{
 		private int BlockIndex;
-		AsyncPipe<postread> data=new AsyncPipe<postread> ();
+		AsyncPipe<PostedRead> data=new AsyncPipe<PostedRead> ();
 		ISettingsHolder settings;
-		Thread read;
+		Thread readThread;
 		Func<string,bool> lic;
 		public Demo (int BlockId) 
 		{
 			BlockIndex=BlockId;
-			read=new Thread(this.BgRead );
+			readThread=new Thread(this.BgRead );
 			// A background thread, so this endless loop never keeps the process alive.
-			read.IsBackground=true;
-			read.Start ();
+			readThread.IsBackground=true;
+			readThread.Start ();
 		}
 		public override void Init (ISettingsHolder settings, Func<string,bool> licCheck, IFlowBlockController controller)
 		{
@@ -82,7 +81,7 @@ namespace ReaderDemo
 					// A missing "EPC" or "Port" key throws KeyNotFoundException, and a non-numeric
 					// port throws FormatException. While disabled, the read is dropped but the
 					// caller still gets "OK".
-					data.Push(new postread() { EPC = p["EPC"], Port = int.Parse(p["Port"]) });
+					data.Push(new PostedRead() { EPC = p["EPC"], Port = int.Parse(p["Port"]) });
 				}
 				return new Dictionary<string, string>() { { "Result", "OK" } };
 			}
@@ -102,7 +101,7 @@ namespace ReaderDemo
 				}
 			}
 		}
-		void ProcessData(postread[] reads)
+		void ProcessData(PostedRead[] reads)
 		{
 			foreach (var r in reads)
 			{
@@ -139,7 +138,7 @@ namespace ReaderDemo
 			RunState = RunStates.Stopped;
 		}
 
-		private class postread
+		private class PostedRead
 		{
 			public string EPC;
 			public int Port;
