@@ -13,8 +13,7 @@ namespace FlowBlockMaskFilter
         public FMaskFilter()
         {
             if (Inited) return;
-            Stream resstrem = typeof(FMaskFilter).Assembly.GetManifestResourceStream("FlowBlockMaskFilter.Res.static.zip");
-            UncompressResources(resstrem);
+            UncompressResources(typeof(FMaskFilter).Assembly.GetManifestResourceStream("FlowBlockMaskFilter.Res.static.zip"));
         }
 
 

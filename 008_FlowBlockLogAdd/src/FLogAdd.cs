@@ -15,8 +15,7 @@ namespace FlowBlockLogAdd
         {
             // The embedded resource archive is unpacked only while Inited is false.
             if (Inited) return;
-            Stream reader = typeof(FLogAdd).Assembly.GetManifestResourceStream("FlowBlockLogAdd.Res.static.zip");
-            UncompressResources(reader);
+            UncompressResources(typeof(FLogAdd).Assembly.GetManifestResourceStream("FlowBlockLogAdd.Res.static.zip"));
         }
 
         public override IFlowBlock CreateBlock(int BlockId)
