@@ -18,8 +18,7 @@ namespace FlowBlockWebPostExport
     {
       if(Inited)
        return;
-      System.IO.Stream st = typeof(FWebPostExport).Assembly.GetManifestResourceStream("FlowBlockWebPostExport.Res.static.zip");
-      UncompressResources(st);
+      UncompressResources(typeof(FWebPostExport).Assembly.GetManifestResourceStream("FlowBlockWebPostExport.Res.static.zip"));
     }
     
     public override IFlowBlock CreateBlock(int BlockId)
@@ -68,7 +67,7 @@ namespace FlowBlockWebPostExport
        Timeout = settings.Get<int>("Timeout",3000);
        RetryCnt = settings.Get<int>("RetryCnt",3);
       }
-      sender = new Thread(MessagesSendGet);
+      sender = new Thread(MessagesSendPost);
       sender.IsBackground = true;
       sender.Start();
       settings.Update();
@@ -142,7 +141,7 @@ namespace FlowBlockWebPostExport
     {
     }
 
-    private bool SendGet(string addr,string Heads,string Body,TagReadInfo tag)
+    private bool SendPost(string addr,string Heads,string Body,TagReadInfo tag)
     {
       HttpWebRequest httpWebRequest = null;
       HttpWebResponse httpWebResponse = null;
@@ -224,7 +223,7 @@ namespace FlowBlockWebPostExport
        catch{}
       }
     }
-    private void MessagesSendGet()
+    private void MessagesSendPost()
     {
       foreach(TagReadInfo tag in data)
       {
@@ -235,7 +234,7 @@ namespace FlowBlockWebPostExport
        string Heads = renderHead.Process(tag);
        string Body = renderBody.Process(tag);
        int t = 0;
-       while(t < RetryCnt && !SendGet(addr,Heads,Body,tag)) t++;
+       while(t < RetryCnt && !SendPost(addr,Heads,Body,tag)) t++;
       }
     }
   }
