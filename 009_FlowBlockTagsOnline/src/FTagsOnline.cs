@@ -10,8 +10,7 @@ namespace FlowBlockTagsOnline
             if (Inited) return;
             // The embedded archive is unpacked whenever the static Inited flag is false, so every
             // factory instance created while it stays false unpacks it again.
-            var s = typeof(FTagsOnline).Assembly.GetManifestResourceStream("FlowBlockTagsOnline.Res.static.zip");
-            UncompressResources(s);
+            UncompressResources(typeof(FTagsOnline).Assembly.GetManifestResourceStream("FlowBlockTagsOnline.Res.static.zip"));
         }
         public override IFlowBlock CreateBlock(int BlockId)
         {

@@ -120,50 +120,50 @@ namespace FlowBlockTagsOnline
             var outtemplate = new List<string>();
             var outformat = new List<string>();
             dataPos = new Dictionary<DataBlock, List<int>>();
-            var t = Template;
+            var acc = Template;
             do
             {
-                var p = t.IndexOf('%');
-                if (p < 0)
+                var percPos = acc.IndexOf('%');
+                if (percPos < 0)
                 {
                     outformat.Add("");
-                    outtemplate.Add(t);
+                    outtemplate.Add(acc);
                     break;
                 }
-                if (p > 0)
+                if (percPos > 0)
                 {
                     outformat.Add("");
-                    outtemplate.Add(t.Substring(0, p));
+                    outtemplate.Add(acc.Substring(0, percPos));
                 }
-                var s = t.Substring(p + 1);
-                var q = s.IndexOf('%');
-                if (q < 0)
+                var rest = acc.Substring(percPos + 1);
+                var nextPercPos = rest.IndexOf('%');
+                if (nextPercPos < 0)
                 {
                     // An unmatched '%' and everything after it stay as literal text.
-                    outtemplate.Add("%" + s);
+                    outtemplate.Add("%" + rest);
                     outformat.Add("");
                     break;
                 }
-                var @dynamic = s.Substring(0, q);
+                var dynamic = rest.Substring(0, nextPercPos);
                 string fmt;
                 // outtemplate.Count is the index the placeholder will take, because exactly one
                 // entry is added on either branch below.
-                if (!RegDynamics(@dynamic, outtemplate.Count, out fmt))
+                if (!RegDynamics(dynamic, outtemplate.Count, out fmt))
                 {
-                    outtemplate.Add("%" + @dynamic);
+                    outtemplate.Add("%" + dynamic);
                     outformat.Add("");
                     // The closing '%' is kept so it can open the next placeholder. "%a%EPC%"
                     // therefore gives "%a" and then the EPC slot.
-                    t = s.Substring(q);
+                    acc = rest.Substring(nextPercPos);
                 }
                 else
                 {
                     //внести вывод в outtemplate
-                    outtemplate.Add(@dynamic);
+                    outtemplate.Add(dynamic);
                     outformat.Add(fmt);
 
                     //на стыке закрывающий для этой и открывающий для следующей - присваиваем
-                    t = s.Substring(q + 1);
+                    acc = rest.Substring(nextPercPos + 1);
                     //продолжить
                 }
 
@@ -172,25 +172,25 @@ namespace FlowBlockTagsOnline
             template = outtemplate.ToArray();
             formats = outformat.ToArray();
         }
-        private bool RegDynamics(string @dynamic, int pos, out string fmt)
+        private bool RegDynamics(string dynamic, int pos, out string fmt)
         {
             fmt = "";
             try
             {
                 // Only the first colon splits name from format, so "Date:HH:mm" gives the
                 // format "HH:mm".
-                var p = @dynamic.IndexOf(':');
-                var x = @dynamic;
-                if (p > 0)
+                var dpos = dynamic.IndexOf(':');
+                var name = dynamic;
+                if (dpos > 0)
                 {
-                    x = @dynamic.Substring(0, p);
-                    fmt = @dynamic.Substring(p + 1);
+                    name = dynamic.Substring(0, dpos);
+                    fmt = dynamic.Substring(dpos + 1);
                 }
                 // Enum.Parse is case-sensitive. An unknown name throws, and the catch turns that
                 // into a literal; so does a number, which Enum.Parse would take.
-                if (!System.Enum.IsDefined(typeof(DataBlock), x.Trim())) return false;
-                var d = (DataBlock)System.Enum.Parse(typeof(DataBlock), x);
-                if (d == DataBlock.Date)
+                if (!System.Enum.IsDefined(typeof(DataBlock), name.Trim())) return false;
+                var field = (DataBlock)System.Enum.Parse(typeof(DataBlock), name);
+                if (field == DataBlock.Date)
                 {
                     if (fmt == "")
                         fmt = "yyyy.MM.dd HH:mm:ss";
@@ -200,12 +200,12 @@ namespace FlowBlockTagsOnline
 
                 // For parameter placeholders the text after the colon is the dictionary key, so
                 // without one the placeholder stays literal.
-                if (fmtonly.Contains(d) && fmt == "") return false;
+                if (fmtonly.Contains(field) && fmt == "") return false;
 
 
-                if (!dataPos.ContainsKey(d))
-                    dataPos[d] = new List<int>();
-                dataPos[d].Add(pos);
+                if (!dataPos.ContainsKey(field))
+                    dataPos[field] = new List<int>();
+                dataPos[field].Add(pos);
                 return true;
             }
             catch
@@ -280,22 +280,22 @@ namespace FlowBlockTagsOnline
             return string.Join("", template);
         }
 
-        private void FromValueFill(DataBlock temp, string val)
+        private void FromValueFill(DataBlock field, string val)
         {
-            foreach (var p in dataPos[temp])
+            foreach (var p in dataPos[field])
                 this.template[p] = val;
         }
 
-        private void FromSourceFill<T>(TagReadInfo read, DataBlock temp, Dictionary<string, T> data)
+        private void FromSourceFill<T>(TagReadInfo read, DataBlock field, Dictionary<string, T> data)
         {
             // A missing dictionary and a missing key both render as the same placeholder text.
             if (data == null)
             {
-                foreach (var p in dataPos[temp])
+                foreach (var p in dataPos[field])
                     this.template[p] = "нет данных";
                 return;
             }
-            foreach (var p in dataPos[temp])
+            foreach (var p in dataPos[field])
             {
                 // For parameter slots, formats[p] holds the source key rather than a display
                 // format.
