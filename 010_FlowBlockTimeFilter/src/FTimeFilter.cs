@@ -75,11 +75,11 @@ namespace FlowBlockTimeFilter
                 // With the default of 0, any positive gap between reads counts as past the
                 // timeout.
                 TimeoutMs = settings.Get<int>("TimeoutMs", 0);
-                string s = settings.Get<string>("TriggerType", "Первое чтение");
+                string triggerType = settings.Get<string>("TriggerType", "Первое чтение");
                 bool isAbs = settings.Get<bool>("IsAbsolute", false);
                 string groupBy = settings.Get<string>("GroupBy", "EPC");
                 string groupByParam = settings.Get<string>("GroupByParam", "");
-                CalcProc(s, isAbs);
+                CalcProc(triggerType, isAbs);
                 CalcGroup(groupBy, groupByParam);
             }
 
@@ -119,7 +119,7 @@ namespace FlowBlockTimeFilter
                 case "Antenna":
                     // The key joins the reader block id and the antenna port, so the same port
                     // number on different readers gives separate groups.
-                    group = new Func<TagReadInfo, string>((rd) => ((IWebBlock)rd.reader).BlockId().ToString() + ":" + rd.AntennaPort.ToString());
+                    group = new Func<TagReadInfo, string>((rd) => rd.reader.BlockId().ToString() + ":" + rd.AntennaPort.ToString());
                     break;
                 case "StrParam":
                     group = new Func<TagReadInfo, string>((rd) =>
@@ -137,7 +137,7 @@ namespace FlowBlockTimeFilter
                 case "ReaderIndex":
                     group = new Func<TagReadInfo, string>((rd) =>
                         {
-                            return ((IWebBlock)rd.reader).BlockId().ToString();
+                            return rd.reader.BlockId().ToString();
                         });
                     break;
                 case "ObjParam":
@@ -255,13 +255,13 @@ namespace FlowBlockTimeFilter
                 lock (rootlock)
                 {
                     toDelete.Clear();
-                    DateTime dt2 = DateTime.Now;
+                    DateTime now = DateTime.Now;
                     // Expired keys are collected and removed after the loop, because changing a
                     // Dictionary while enumerating its keys throws.
                     foreach (string s in prevreadsDt.Keys)
                     {
-                        TimeSpan tsp = dt2 - prevreadsDt[s];
-                        if (tsp > TimeSpan.FromMilliseconds(TimeoutMs))
+                        TimeSpan age = now - prevreadsDt[s];
+                        if (age > TimeSpan.FromMilliseconds(TimeoutMs))
                         {
                             if (IsMappedOut(0)) SendToOut(0, prevreads[s]);
                             toDelete.Add(s);
