@@ -113,10 +113,10 @@ namespace FlowBlockMaskFilter
                 return;
 
             SettingsArray arr = settings.GetArr("Masks");
-            List<Mask> m = new List<Mask>();
+            List<Mask> masks = new List<Mask>();
             
-            foreach(SubSettings i in arr)
-                m.Add(new Mask(i.Get<string>("Prefix", ""), i.Get<string>("Postfix", "")));
+            foreach(SubSettings row in arr)
+                masks.Add(new Mask(row.Get<string>("Prefix", ""), row.Get<string>("Postfix", "")));
             
             settings.Update();
             this.settings = settings;   
@@ -124,7 +124,7 @@ namespace FlowBlockMaskFilter
             // checked against either the old set or the new one, never a mix.
             lock (rootlock)
             {
-                allmasks = m.ToArray();
+                allmasks = masks.ToArray();
             }
  
         }
