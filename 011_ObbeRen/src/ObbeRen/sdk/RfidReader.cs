@@ -234,21 +234,20 @@ namespace ObbeRen.sdk
             _readCancelToken.Cancel();
             _readCancelToken = new CancellationTokenSource();
             var token = _readCancelToken.Token;
-            var th = new Thread(() => DoBgTagsProcess(token));
-            th.IsBackground = true;
-            th.Start();
+            var tagsThread = new Thread(() => DoBgTagsProcess(token));
+            tagsThread.IsBackground = true;
+            tagsThread.Start();
 
             if (_readReserv)
             {
-                var th2 = new Thread(() => DoBgReadReserved(token));
-                th2.IsBackground = true;
-                th2.Start();
+                var reservedThread = new Thread(() => DoBgReadReserved(token));
+                reservedThread.IsBackground = true;
+                reservedThread.Start();
             }
         }
 
         private void DoBgReadReserved(CancellationToken token)
         {
-            TimeSpan defaultWait = TimeSpan.FromMilliseconds(200);
             TimeSpan cacheTime = TimeSpan.FromSeconds(10);
             TimeSpan cacheCheckTime = TimeSpan.FromSeconds(60);
             DateTime lastCacheCheck = DateTime.UtcNow;
@@ -259,8 +258,7 @@ namespace ObbeRen.sdk
             {
                 Thread.Sleep(defaultWait);
                 var tagsToRead = _tagsToReadReserv.TryPopAll();
-                int tagsCnt = tagsToRead.Length;
-                if (tagsCnt == 0)
+                if (tagsToRead.Length == 0)
                     continue;
                 var dt = DateTime.UtcNow;
                 withReserv.Clear();
@@ -307,7 +305,7 @@ namespace ObbeRen.sdk
 
         private void ReadReserves(List<Tuple<SingleTag, string>> withReserv, List<SingleTag> toRead, Dictionary<string, Tuple<DateTime, string>> reservCache, DateTime dt)
         {
-            var sw2 = Stopwatch.StartNew();
+            var batchWatch = Stopwatch.StartNew();
             HashSet<string> set = new HashSet<string>();
             foreach (var tag in toRead)
             {
@@ -316,7 +314,7 @@ namespace ObbeRen.sdk
                 // they get no reserved value and are not reported in this round.
                 if (!set.Add(tag.Epc))
                     continue;
-                var sw1 = Stopwatch.StartNew();
+                var tagWatch = Stopwatch.StartNew();
 
                 try
                 {
@@ -340,14 +338,14 @@ namespace ObbeRen.sdk
                     Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff") + $"\tReadReserves [{tag.Epc}] ERROR");
                 }
 
-                Console.WriteLine($"sw1 time={sw1.Elapsed.TotalSeconds} s");
+                Console.WriteLine($"sw1 time={tagWatch.Elapsed.TotalSeconds} s");
                 // At most 11 distinct EPCs are read per batch, which bounds how long inventory
                 // stays paused. Tags left over are dropped from this batch and reach the reader
                 // again only if they are read again.
                 if (set.Count > 10)
                     break;
             }
-            Console.WriteLine($"All time={sw2.Elapsed.TotalSeconds} s");
+            Console.WriteLine($"All time={batchWatch.Elapsed.TotalSeconds} s");
         }
 
         private void ResumeInv()
@@ -372,7 +370,7 @@ namespace ObbeRen.sdk
             {
                 Console.WriteLine(DateTime.Now.ToString("HH: mm:ss.fff") + "\tPauseInv Start");
                 SendCmd(Command.Stop_Continuous_Tag_Searching, null);
-                var r = ReadSingleResp<SimpleData>(Command.Stop_Continuous_Tag_Searching);
+                ReadSingleResp<SimpleData>(Command.Stop_Continuous_Tag_Searching);
                 Console.WriteLine(DateTime.Now.ToString("HH: mm:ss.fff") + "\tPauseInv End");
             }
             catch
@@ -431,7 +429,7 @@ namespace ObbeRen.sdk
             try
             {
                 SendCmd(Command.Stop_Continuous_Tag_Searching);
-                var r = ReadSingleResp<SimpleData>(Command.Stop_Continuous_Tag_Searching);
+                ReadSingleResp<SimpleData>(Command.Stop_Continuous_Tag_Searching);
             }
             catch
             {
@@ -571,11 +569,11 @@ namespace ObbeRen.sdk
             }
             // The wait is _timeout plus the given wait, or plus defaultWait (200 ms) when none is
             // given.
-            var resLen = frames.GetFrameSingleAns(cmd, _timeout + (wait ?? defaultWait));
-            if (resLen == null)
+            var frame = frames.GetFrameSingleAns(cmd, _timeout + (wait ?? defaultWait));
+            if (frame == null)
                 throw new RfidException(FailType.EmptyRead);
             
-            var r = Packet.ParseAnswer<T>(cmd, resLen);
+            var r = Packet.ParseAnswer<T>(cmd, frame);
 
             if (r.Item1 != ErrorCode.Ok)
                 throw new RfidException(r.Item1.ToString(), FailType.FrameDataError);
@@ -591,10 +589,10 @@ namespace ObbeRen.sdk
                 if (!_isConnected)
                     throw new RfidException(FailType.NotConnected);
             }
-            var resLen = frames.GetFrameNextAns(cmd, _timeout + TimeSpan.FromMilliseconds(100));
-            if (resLen == null)
+            var frame = frames.GetFrameNextAns(cmd, _timeout + TimeSpan.FromMilliseconds(100));
+            if (frame == null)
                 throw new RfidException(FailType.EmptyRead);
-            var r = Packet.ParseAnswer<T>(cmd, resLen);
+            var r = Packet.ParseAnswer<T>(cmd, frame);
             if (r.Item1 != ErrorCode.Ok)
                 throw new RfidException(r.Item1.ToString(), FailType.FrameDataError);
             return r.Item2;
@@ -648,25 +646,25 @@ namespace ObbeRen.sdk
         private byte[] readBytes(int cnt)
         {
             byte[] b = new byte[cnt];
-            int readed = 0, got;
+            int received = 0, got;
             try
             {
                 do
-                    readed += got = _sender.Receive(b, readed, cnt - readed, SocketFlags.None);
-                while (got > 0 && readed < cnt);
+                    received += got = _sender.Receive(b, received, cnt - received, SocketFlags.None);
+                while (got > 0 && received < cnt);
             }
             catch (Exception ex)
             {
                 throw new RfidException(ex, FailType.NetworkFail);
             }
 
-            if (readed == 0)
+            if (received == 0)
                 throw new RfidException(FailType.EmptyRead);
 
             // Receive may return fewer bytes than asked while more are on the way, so it is called
             // again until the frame part is complete; only a connection closed mid-frame leaves it
             // short.
-            if (readed != b.Length)
+            if (received != b.Length)
                 throw new RfidException(FailType.FrameSendFail);
 
             return b;
