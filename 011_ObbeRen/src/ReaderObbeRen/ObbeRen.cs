@@ -14,7 +14,7 @@ namespace ReaderObbeRen
 
         private int BlockIndex;
         private ISettingsHolder settings;
-        protected Thread aliveCheker;
+        protected Thread aliveChecker;
         protected Thread tagAggregator;
         protected Thread forceReconnector;
 
@@ -25,7 +25,7 @@ namespace ReaderObbeRen
         {
             // The worker threads are aborted before the reader is stopped, so none of them can
             // start a reconnect while the connection is being torn down.
-            aliveCheker.Abort();
+            aliveChecker.Abort();
             tagAggregator.Abort();
             forceReconnector.Abort();
             StopReader();
@@ -45,10 +45,10 @@ namespace ReaderObbeRen
         {
             BlockIndex = BlockId;
 
-            aliveCheker = new Thread(DoCheckAlive);
-            aliveCheker.IsBackground = true;
-            aliveCheker.Name = "ObbeRen Alive Check";
-            aliveCheker.Start();
+            aliveChecker = new Thread(DoCheckAlive);
+            aliveChecker.IsBackground = true;
+            aliveChecker.Name = "ObbeRen Alive Check";
+            aliveChecker.Start();
 
             tagAggregator = new Thread(DoReceiveGroupTags);
             tagAggregator.IsBackground = true;
@@ -251,7 +251,7 @@ namespace ReaderObbeRen
         {
             // Each raw read is counted once. Grouping into blocks happens later, in
             // DoReceiveGroupTags.
-            var tmp = new TagReadInfo()
+            var tag = new TagReadInfo()
             {
                 AntennaPort = info.AntNo,
                 DateRead = DateTime.Now,
@@ -267,12 +267,12 @@ namespace ReaderObbeRen
             {
                 // stringSource is created only when there is reserved data, so consumers must
                 // allow it to be null.
-                if (tmp.stringSource == null)
-                    tmp.stringSource = new Dictionary<string, string>();
-                tmp.stringSource["Reserved"] = info.Reserved;
+                if (tag.stringSource == null)
+                    tag.stringSource = new Dictionary<string, string>();
+                tag.stringSource["Reserved"] = info.Reserved;
             }
 
-            tags.Push(tmp);
+            tags.Push(tag);
         }
 
         private void RfidReader_OnConnectionLost()
