@@ -76,7 +76,7 @@ namespace ReaderClouCL7206C2
 
         Func<string, bool> lic;
 
-        protected Thread aliveCheker;
+        protected Thread aliveChecker;
 
         protected Thread tagAggregator;
 
@@ -104,10 +104,10 @@ namespace ReaderClouCL7206C2
         {
             BlockIndex = BlockId;
 
-            aliveCheker = new Thread(DoCheckAlive);
-            aliveCheker.IsBackground = true;
-            aliveCheker.Name = "Clou Alive Check";
-            aliveCheker.Start();
+            aliveChecker = new Thread(DoCheckAlive);
+            aliveChecker.IsBackground = true;
+            aliveChecker.Name = "Clou Alive Check";
+            aliveChecker.Start();
 
 
             tagAggregator = new Thread(DoReceiveGroupTags);
@@ -163,7 +163,6 @@ namespace ReaderClouCL7206C2
         public override void StopReader()
         {
             needAlive.Reset();
-            var id = conID;
 
    
             Disconnect(conID);
@@ -575,7 +574,6 @@ namespace ReaderClouCL7206C2
         /// </summary>
         protected byte[] GetReverseU16(ushort data)
         {
-            byte[] ret1 = new byte[2];
             byte[] ret = BitConverter.GetBytes(data);
             Array.Reverse(ret);
             return ret;
@@ -586,7 +584,6 @@ namespace ReaderClouCL7206C2
         /// </summary>
         protected byte[] GetReverseU32(uint data)
         {
-            byte[] ret1 = new byte[4];
             byte[] ret = BitConverter.GetBytes(data);
             Array.Reverse(ret);
             return ret;
