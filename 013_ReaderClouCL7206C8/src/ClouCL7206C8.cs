@@ -20,7 +20,7 @@ namespace ReaderClouCL7206C8
         int BlockIndex;
         ISettingsHolder settings;
         Func<string, bool> lic;
-        protected Thread aliveCheker;
+        protected Thread aliveChecker;
         protected Thread tagAggregator;
         private bool ReadReserved;
         private const int defaultQ = 8;
@@ -52,10 +52,10 @@ namespace ReaderClouCL7206C8
         public ClouCL7206C8(int BlockId)
         {
             BlockIndex = BlockId;
-            aliveCheker = new Thread(DoCheckAlive);
-            aliveCheker.IsBackground = true;
-            aliveCheker.Name = "Clou Alive Check";
-            aliveCheker.Start();
+            aliveChecker = new Thread(DoCheckAlive);
+            aliveChecker.IsBackground = true;
+            aliveChecker.Name = "Clou Alive Check";
+            aliveChecker.Start();
 
             tagAggregator = new Thread(DoReceiveGroupTags);
             tagAggregator.IsBackground = true;
@@ -251,7 +251,6 @@ namespace ReaderClouCL7206C8
         {
             needAlive.Reset();
 
-            string connID = conID;
             Disconnect(conID);
             RunState = RunStates.HardwareError;
             OnLog("Reader stopped");
@@ -439,9 +438,9 @@ namespace ReaderClouCL7206C8
             // Inventory is started last, after the report period, baseband and antenna power are
             // configured.
             int sender_period = settings.Get("ReadPeriod", 500);
-            if (RFIDReader._RFIDConfig.SetTagUpdateParam(con, sender_period, 0) != 0)
+            if (RFIDReader._RFIDConfig.SetTagUpdateParam(con, sender_period, 0) != (int)eHandleResult.eSucceed)
                 throw new Exception("SetTagUpdateParam fail");
-            if (RFIDReader._RFIDConfig.SetEPCBaseBandParam(con, (int)mode, defaultQ, (int)session, (int)target) != 0)
+            if (RFIDReader._RFIDConfig.SetEPCBaseBandParam(con, (int)mode, defaultQ, (int)session, (int)target) != (int)eHandleResult.eSucceed)
                 throw new Exception("SetEPCBaseBandParam fail");
 
             var ant_power = new Dictionary<int, int>();
@@ -459,7 +458,7 @@ namespace ReaderClouCL7206C8
                 flags = flags | (1 << (i - 1));
             }
             int ret = RFIDReader._RFIDConfig.SetANTPowerParam(con, ant_power);
-            if (ret != 0)
+            if (ret != (int)eHandleResult.eSucceed)
                 throw new Exception("SetANTPowerParam fail " + ret);
 
             bool ReadTid = settings.Get("ReadTid", false);
@@ -470,35 +469,35 @@ namespace ReaderClouCL7206C8
             {
                 int ret2 = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory, -1,
                             eMatchCode.None, "", -1, "");
-                if (ret2 != 0)
+                if (ret2 != (int)eHandleResult.eSucceed)
                     throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + ret2);
             }
             else if (ReadReserv)
             {
                 int ret2 = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
-                if (ret2 != 0)
+                if (ret2 != (int)eHandleResult.eSucceed)
                     throw new Exception("GetEPC_Reserv fail flafs=" + flags + " res=" + ret2);
             }
             else
             {
                 int ret2 = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory,
                             eMatchCode.None, "", -1, "");
-                if (ret2 != 0)
+                if (ret2 != (int)eHandleResult.eSucceed)
                     throw new Exception("GetEPC fail flafs=" + flags + " res=" + ret2);
             }
         }
 
         public int GetEPC_Reserv(string ConnID, eAntennaNo antNum, eReadType readType)
         {
-            int ico = -1;
+            int result = -1;
             try
             {
-                ico = RFIDReader._Tag6C.GetEPC_ReservedData(ConnID, antNum, eReadType.Inventory, 0, 4, eMatchCode.None, "", -1, "");
+                result = RFIDReader._Tag6C.GetEPC_ReservedData(ConnID, antNum, eReadType.Inventory, 0, 4, eMatchCode.None, "", -1, "");
             }
             catch
             {
             }
-            return ico;
+            return result;
         }
 
         private int GetReturn(string sMsg)
@@ -538,7 +537,6 @@ namespace ReaderClouCL7206C8
 
         protected byte[] GetReverseU16(UInt16 data)
         {
-            byte[] temp = new byte[2];
             // BitConverter uses host byte order. Reversing it gives big-endian bytes on a
             // little-endian host, e.g. 0x1234 becomes {0x12, 0x34}.
             byte[] array_data = BitConverter.GetBytes(data);
@@ -548,7 +546,6 @@ namespace ReaderClouCL7206C8
 
         protected byte[] GetReverseU32(UInt32 data)
         {
-            byte[] temp = new byte[4];
             byte[] array_data = BitConverter.GetBytes(data);
             Array.Reverse(array_data);
             return array_data;
