@@ -96,7 +96,7 @@ namespace ReaderImpinj220
         public override void Init(ISettingsHolder settings, Func<string, bool> licCheck, IFlowBlockController controller) {
             this.lic = licCheck;
 
-            settings.Get("ConnectTimeout", (int)10000);
+            settings.Get("ConnectTimeout", 10000);
 
             settings.Get("ReaderMode", ReaderMode.AutoSetDenseReader);
 
@@ -204,7 +204,7 @@ namespace ReaderImpinj220
                 reader.KeepaliveReceived += OnKeepAliveMessage;
                 reader.ReaderStarted += OnReaderStarted;
 
-                reader.ConnectTimeout = sh.Get("ConnectTimeout", (int)10000);
+                reader.ConnectTimeout = sh.Get("ConnectTimeout", 10000);
                 reader.Connect(sh.Get("Address", ""));
                 #endregion
 
@@ -534,7 +534,7 @@ namespace ReaderImpinj220
             return settings.Get("Name", "Unknown");
         }
         public override int InCount() { return 0; }
-        public override int OutCount() { return 2; }
+        public override int OutCount() { return AntennaCount; }
 
 
     }
