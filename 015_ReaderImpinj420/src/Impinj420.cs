@@ -118,7 +118,7 @@ namespace ReaderImpinj420
             settings.Get<bool>("ReadReserved", false);
             settings.Get<ReportMode>("ReportMode", ReportMode.BatchAfterStop);
 
-            settings.Get<ushort>("Session", (ushort)0);
+            settings.Get<ushort>("Session", 0);
             settings.Get<SearchMode>("SearchMode", SearchMode.DualTarget);
 
             for (int i = 1; i <= 4; i++)
@@ -198,11 +198,11 @@ namespace ReaderImpinj420
                     OnLog("Try Stop");
                     try
                     {
-                        ((ImpinjReader)reader).TagsReported -= OnTagsReported;
-                        ((ImpinjReader)reader).ConnectionLost -= OnConnectionLost;
-                        ((ImpinjReader)reader).KeepaliveReceived -= OnKeepAliveMessage;
-                        ((ImpinjReader)reader).ReaderStarted -= OnReaderStarted;
-                        ((ImpinjReader)reader).TagOpComplete -= TagOpComplete;
+                        reader.TagsReported -= OnTagsReported;
+                        reader.ConnectionLost -= OnConnectionLost;
+                        reader.KeepaliveReceived -= OnKeepAliveMessage;
+                        reader.ReaderStarted -= OnReaderStarted;
+                        reader.TagOpComplete -= TagOpComplete;
                     
                     }
                     catch(Exception ex) {
@@ -260,12 +260,12 @@ namespace ReaderImpinj420
                     // one of the two handlers is attached per connection and reads are not
                     // delivered twice.
                     rs.Report.OptimizedReadOps.Clear();
-                    ((ImpinjReader)reader).TagOpComplete += TagOpComplete;
+                    reader.TagOpComplete += TagOpComplete;
                     rs.Report.Mode = ReportMode.Individual;
                 }
                 else
                 {
-                    ((ImpinjReader)reader).TagsReported += OnTagsReported;
+                    reader.TagsReported += OnTagsReported;
                     // Batch mode is configurable only here; reserved-memory reads force Individual
                     // mode above, so this setting is ignored when ReadReserved is on.
                     rs.Report.Mode = sets.Get<ReportMode>("ReportMode", ReportMode.BatchAfterStop);
@@ -329,7 +329,7 @@ namespace ReaderImpinj420
                 rs.Keepalives.LinkDownThreshold = sets.Get<ushort>("KeepalivesLost", 2);
                 rs.Keepalives.PeriodInMs = sets.Get<uint>("KeepalivePeriod", 1000);
 
-                rs.Session = sets.Get<ushort>("Session", (ushort)0);
+                rs.Session = sets.Get<ushort>("Session", 0);
                 rs.SearchMode = sets.Get<SearchMode>("SearchMode", SearchMode.DualTarget);
 
                 foreach (var antCfg in rs.Antennas)
