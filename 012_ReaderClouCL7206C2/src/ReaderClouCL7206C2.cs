@@ -220,21 +220,21 @@ namespace ReaderClouCL7206C2
             if (settings.Get<bool>("ReadTid", false))
             {
                 OnLog("ReadTid = true");
-                var tidret = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory,-1, eMatchCode.None, "", -1, "");
-                if (tidret != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + tidret);
+                var inventoryRet = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory,-1, eMatchCode.None, "", -1, "");
+                if (inventoryRet != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + inventoryRet);
             }
             else
             {
                 if (settings.Get<bool>("ReadReserv", false))
                 {
                     OnLog("ReadReserv = true");
-                    var tidret = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
-                    if (tidret != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_Reserv fail flags=" + flags + " res=" + tidret);
+                    var inventoryRet = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
+                    if (inventoryRet != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_Reserv fail flags=" + flags + " res=" + inventoryRet);
                 }
                 else
                 {
-                    var tidret = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory, eMatchCode.None, "", -1, "");
-                    if (tidret != (int)eHandleResult.eSucceed) throw new Exception("GetEPC fail flags=" + flags + " res=" + tidret);
+                    var inventoryRet = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory, eMatchCode.None, "", -1, "");
+                    if (inventoryRet != (int)eHandleResult.eSucceed) throw new Exception("GetEPC fail flags=" + flags + " res=" + inventoryRet);
                 }
 
             }

@@ -467,23 +467,23 @@ namespace ReaderClouCL7206C8
             // ReadTid takes precedence over ReadReserv. Only one inventory mode is started.
             if (ReadTid)
             {
-                int ret2 = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory, -1,
+                int inventoryRet = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory, -1,
                             eMatchCode.None, "", -1, "");
-                if (ret2 != (int)eHandleResult.eSucceed)
-                    throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + ret2);
+                if (inventoryRet != (int)eHandleResult.eSucceed)
+                    throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + inventoryRet);
             }
             else if (ReadReserv)
             {
-                int ret2 = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
-                if (ret2 != (int)eHandleResult.eSucceed)
-                    throw new Exception("GetEPC_Reserv fail flafs=" + flags + " res=" + ret2);
+                int inventoryRet = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
+                if (inventoryRet != (int)eHandleResult.eSucceed)
+                    throw new Exception("GetEPC_Reserv fail flafs=" + flags + " res=" + inventoryRet);
             }
             else
             {
-                int ret2 = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory,
+                int inventoryRet = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory,
                             eMatchCode.None, "", -1, "");
-                if (ret2 != (int)eHandleResult.eSucceed)
-                    throw new Exception("GetEPC fail flafs=" + flags + " res=" + ret2);
+                if (inventoryRet != (int)eHandleResult.eSucceed)
+                    throw new Exception("GetEPC fail flafs=" + flags + " res=" + inventoryRet);
             }
         }
 
