@@ -271,12 +271,12 @@ namespace ReaderImpinj220
 
 
 
-                TagReadOp _reads = null;
+                TagReadOp readReservedOp = null;
 
                 if (ReadReserved) {
                     // Two words from the start of the Reserved bank are read with access password
                     // zero. This yields 4 bytes, which is 8 hex characters.
-                    _reads = new TagReadOp
+                    readReservedOp = new TagReadOp
                     {
                         MemoryBank = MemoryBank.Reserved,
                         WordPointer = 0,
@@ -284,7 +284,7 @@ namespace ReaderImpinj220
                         AccessPassword = TagData.FromHexString("00000000") //Account My default password of 0
 
                     };
-                    _settings.Report.OptimizedReadOps.Add(_reads);
+                    _settings.Report.OptimizedReadOps.Add(readReservedOp);
 
                 }
 
