@@ -668,10 +668,10 @@ namespace ReaderClouCL7206C2
                 try
                 {
                     OnLog(String.Format("Pilse GPO {0} For Time {1}", GpoId, pulsetime));
-                    var tmstot = pulsetime.TotalMilliseconds;
+                    var ms = pulsetime.TotalMilliseconds;
                     // A pulse of up to 500 ms is a single high/low cycle that lasts the requested
                     // time.
-                    if (tmstot <= 500)
+                    if (ms <= 500)
                     {
                         singlePulse(conID, GpoId, pulsetime);
                         return;
@@ -680,13 +680,13 @@ namespace ReaderClouCL7206C2
                     // Each loop turns the line high for 250 ms and then sleeps 250 ms, so one pass
                     // takes about 500 ms. For example, 1200 ms gives cnt = 3 and about 1500 ms of
                     // toggling. The line toggles rather than staying high for the whole time.
-                    int cnt = ((int)tmstot / 500) + 1;
+                    int cnt = ((int)ms / 500) + 1;
 
-                    TimeSpan tmsw = TimeSpan.FromMilliseconds(250);
+                    TimeSpan singleWait = TimeSpan.FromMilliseconds(250);
                     for (int i = 0; i < cnt; i++)
                     {
-                        singlePulse(conID, GpoId, tmsw);
-                        Thread.Sleep(tmsw);
+                        singlePulse(conID, GpoId, singleWait);
+                        Thread.Sleep(singleWait);
                     }
 
 
