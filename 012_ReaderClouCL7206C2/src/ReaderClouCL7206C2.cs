@@ -76,7 +76,7 @@ namespace ReaderClouCL7206C2
 
         Func<string, bool> lic;
 
-        protected Thread aliveCheker;
+        protected Thread aliveChecker;
 
         protected Thread tagAggregator;
 
@@ -104,10 +104,10 @@ namespace ReaderClouCL7206C2
         {
             BlockIndex = BlockId;
 
-            aliveCheker = new Thread(DoCheckAlive);
-            aliveCheker.IsBackground = true;
-            aliveCheker.Name = "Clou Alive Check";
-            aliveCheker.Start();
+            aliveChecker = new Thread(DoCheckAlive);
+            aliveChecker.IsBackground = true;
+            aliveChecker.Name = "Clou Alive Check";
+            aliveChecker.Start();
 
 
             tagAggregator = new Thread(DoReceiveGroupTags);
@@ -163,7 +163,6 @@ namespace ReaderClouCL7206C2
         public override void StopReader()
         {
             needAlive.Reset();
-            var id = conID;
 
    
             Disconnect(conID);
@@ -221,21 +220,21 @@ namespace ReaderClouCL7206C2
             if (settings.Get<bool>("ReadTid", false))
             {
                 OnLog("ReadTid = true");
-                var tidret = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory,-1, eMatchCode.None, "", -1, "");
-                if (tidret != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + tidret);
+                var inventoryRet = RFIDReader._Tag6C.GetEPC_TID(con, (eAntennaNo)flags, eReadType.Inventory,-1, eMatchCode.None, "", -1, "");
+                if (inventoryRet != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_TID fail flafs=" + flags + " res=" + inventoryRet);
             }
             else
             {
                 if (settings.Get<bool>("ReadReserv", false))
                 {
                     OnLog("ReadReserv = true");
-                    var tidret = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
-                    if (tidret != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_Reserv fail flags=" + flags + " res=" + tidret);
+                    var inventoryRet = GetEPC_Reserv(con, (eAntennaNo)flags, eReadType.Inventory);
+                    if (inventoryRet != (int)eHandleResult.eSucceed) throw new Exception("GetEPC_Reserv fail flags=" + flags + " res=" + inventoryRet);
                 }
                 else
                 {
-                    var tidret = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory, eMatchCode.None, "", -1, "");
-                    if (tidret != (int)eHandleResult.eSucceed) throw new Exception("GetEPC fail flags=" + flags + " res=" + tidret);
+                    var inventoryRet = RFIDReader._Tag6C.GetEPC(con, (eAntennaNo)flags, eReadType.Inventory, eMatchCode.None, "", -1, "");
+                    if (inventoryRet != (int)eHandleResult.eSucceed) throw new Exception("GetEPC fail flags=" + flags + " res=" + inventoryRet);
                 }
 
             }
@@ -575,7 +574,6 @@ namespace ReaderClouCL7206C2
         /// </summary>
         protected byte[] GetReverseU16(ushort data)
         {
-            byte[] ret1 = new byte[2];
             byte[] ret = BitConverter.GetBytes(data);
             Array.Reverse(ret);
             return ret;
@@ -586,7 +584,6 @@ namespace ReaderClouCL7206C2
         /// </summary>
         protected byte[] GetReverseU32(uint data)
         {
-            byte[] ret1 = new byte[4];
             byte[] ret = BitConverter.GetBytes(data);
             Array.Reverse(ret);
             return ret;
@@ -671,10 +668,10 @@ namespace ReaderClouCL7206C2
                 try
                 {
                     OnLog(String.Format("Pilse GPO {0} For Time {1}", GpoId, pulsetime));
-                    var tmstot = pulsetime.TotalMilliseconds;
+                    var ms = pulsetime.TotalMilliseconds;
                     // A pulse of up to 500 ms is a single high/low cycle that lasts the requested
                     // time.
-                    if (tmstot <= 500)
+                    if (ms <= 500)
                     {
                         singlePulse(conID, GpoId, pulsetime);
                         return;
@@ -683,13 +680,13 @@ namespace ReaderClouCL7206C2
                     // Each loop turns the line high for 250 ms and then sleeps 250 ms, so one pass
                     // takes about 500 ms. For example, 1200 ms gives cnt = 3 and about 1500 ms of
                     // toggling. The line toggles rather than staying high for the whole time.
-                    int cnt = ((int)tmstot / 500) + 1;
+                    int cnt = ((int)ms / 500) + 1;
 
-                    TimeSpan tmsw = TimeSpan.FromMilliseconds(250);
+                    TimeSpan singleWait = TimeSpan.FromMilliseconds(250);
                     for (int i = 0; i < cnt; i++)
                     {
-                        singlePulse(conID, GpoId, tmsw);
-                        Thread.Sleep(tmsw);
+                        singlePulse(conID, GpoId, singleWait);
+                        Thread.Sleep(singleWait);
                     }
 
 

@@ -96,7 +96,7 @@ namespace ReaderImpinj220
         public override void Init(ISettingsHolder settings, Func<string, bool> licCheck, IFlowBlockController controller) {
             this.lic = licCheck;
 
-            settings.Get("ConnectTimeout", (int)10000);
+            settings.Get("ConnectTimeout", 10000);
 
             settings.Get("ReaderMode", ReaderMode.AutoSetDenseReader);
 
@@ -204,7 +204,7 @@ namespace ReaderImpinj220
                 reader.KeepaliveReceived += OnKeepAliveMessage;
                 reader.ReaderStarted += OnReaderStarted;
 
-                reader.ConnectTimeout = sh.Get("ConnectTimeout", (int)10000);
+                reader.ConnectTimeout = sh.Get("ConnectTimeout", 10000);
                 reader.Connect(sh.Get("Address", ""));
                 #endregion
 
@@ -271,12 +271,12 @@ namespace ReaderImpinj220
 
 
 
-                TagReadOp _reads = null;
+                TagReadOp readReservedOp = null;
 
                 if (ReadReserved) {
                     // Two words from the start of the Reserved bank are read with access password
                     // zero. This yields 4 bytes, which is 8 hex characters.
-                    _reads = new TagReadOp
+                    readReservedOp = new TagReadOp
                     {
                         MemoryBank = MemoryBank.Reserved,
                         WordPointer = 0,
@@ -284,7 +284,7 @@ namespace ReaderImpinj220
                         AccessPassword = TagData.FromHexString("00000000") //Account My default password of 0
 
                     };
-                    _settings.Report.OptimizedReadOps.Add(_reads);
+                    _settings.Report.OptimizedReadOps.Add(readReservedOp);
 
                 }
 
@@ -534,7 +534,7 @@ namespace ReaderImpinj220
             return settings.Get("Name", "Unknown");
         }
         public override int InCount() { return 0; }
-        public override int OutCount() { return 2; }
+        public override int OutCount() { return AntennaCount; }
 
 
     }
