@@ -11,7 +11,7 @@ using ServiceCore.Auth.Store;
 
 namespace ServiceCore.Auth
 {
-    public class AuthParamInspectior : IParameterInspector
+    public class AuthParamInspector : IParameterInspector
     {
         static Dictionary<String, permissionInfo> perms;
 
@@ -28,7 +28,7 @@ namespace ServiceCore.Auth
             public Dictionary<Check, List<parmInfo>> paramChk; //inputId - позиция параметра при вызове метода
         }
 
-        public AuthParamInspectior()
+        public AuthParamInspector()
         {
             if (perms != null) return;
             var d = new Dictionary<String, permissionInfo>();
@@ -143,12 +143,12 @@ namespace ServiceCore.Auth
 
         public void ApplyClientBehavior(OperationDescription operationDescription, ClientOperation clientOperation)
         {
-            clientOperation.ParameterInspectors.Add(new AuthParamInspectior());
+            clientOperation.ParameterInspectors.Add(new AuthParamInspector());
         }
 
         public void ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation)
         {
-            dispatchOperation.ParameterInspectors.Add(new AuthParamInspectior());
+            dispatchOperation.ParameterInspectors.Add(new AuthParamInspector());
         }
 
         public void Validate(OperationDescription operationDescription)
