@@ -76,7 +76,7 @@ namespace ServiceCore
 			}
 
 
-			PrepreHost(new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/")), new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/") + "api.svc/"));
+			PrepareHost(new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/")), new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/") + "api.svc/"));
 			host.Open();
 			readers = new RfidNavigator.ReaderProcessor(settings,
 				OnLog, lic.IsLic);
@@ -92,7 +92,7 @@ namespace ServiceCore
 			mainlog.Add(Log);
 		}
 
-		static void PrepreHost(Uri baseAddressStatic, Uri baseAddressDynamic)
+		static void PrepareHost(Uri baseAddressStatic, Uri baseAddressDynamic)
 		{
 
 			Console.WriteLine("Static: " + baseAddressStatic + Environment.NewLine + "Dynamic: " + baseAddressDynamic);

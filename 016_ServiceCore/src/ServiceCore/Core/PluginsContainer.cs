@@ -123,7 +123,7 @@ namespace ServiceCore.Core
                 lock (rootlock)
                 {
                     CoreService.LoadSubasms(pluginAssembly);
-                    PrecessTypes(pluginAssembly);
+                    ProcessTypes(pluginAssembly);
                 }
             }
             catch (Exception ex)
@@ -132,7 +132,7 @@ namespace ServiceCore.Core
             }
         }
 
-        void PrecessTypes(Assembly pluginAssembly)
+        void ProcessTypes(Assembly pluginAssembly)
         {
             bool isplugin = false;
 
