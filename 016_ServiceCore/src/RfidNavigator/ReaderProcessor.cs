@@ -316,7 +316,7 @@ namespace RfidNavigator
             lock (rdr)
             {
                 var status = rdr.Status();
-                bool aplive = rdr.IsAlive();
+                bool alive = rdr.IsAlive();
                 if (!rdr.IsEnabled)
                 {
                     if (status != RunStates.Stopped)
@@ -325,7 +325,7 @@ namespace RfidNavigator
                     rdr.OnLog("Reader " + rdr.Caption() + " disabled");
                     return;
                 }
-                if ((status != RunStates.Connected) || !aplive)
+                if ((status != RunStates.Connected) || !alive)
                 {
                     OnLog("Begin reconnect Reader " + rdr.Caption());
                     rdr.ReconnectReader();

@@ -146,9 +146,9 @@ namespace ServiceCore
 		{
 			// Only the simple name before the first comma is matched, so any version or culture of
 			// an embedded assembly satisfies a request with that name.
-			var aa = args.Name.Split(',')[0];
+			var name = args.Name.Split(',')[0];
 			Assembly found;
-			return resolved.TryGetValue(aa, out found) ? found : null;
+			return resolved.TryGetValue(name, out found) ? found : null;
 		}
 
 		public static void LoadSubasms(Assembly pluginAssembly)

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace ServiceCore {
     static class Program {
         public static string AssemblyPath;
-        public static Action<string> log2;
+        public static Action<string> log;
 
         /// <summary>
         /// Blocks the calling thread, polling every 100 ms, until a debugger attaches; it never
@@ -21,7 +21,7 @@ namespace ServiceCore {
         }
 
         static void Main() {
-            log2 = new Action<string>(Console.WriteLine);
+            log = new Action<string>(Console.WriteLine);
             // CodeBase is a URI, so it goes through Uri.LocalPath to get a file path before taking
             // the directory.
             AssemblyPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);

@@ -26,7 +26,7 @@ namespace ServiceCore.Core {
             if (error is WebFaultException) {
                 WebFaultException faultException = error as WebFaultException;
                 fault = Message.CreateMessage(version, "", new MyFaultException(faultException.Message), new DataContractJsonSerializer(typeof(MyFaultException)) );
-                WebBodyFormatMessageProperty wbbfmp = new WebBodyFormatMessageProperty(WebContentFormat.Json);
+                WebBodyFormatMessageProperty bodyFormat = new WebBodyFormatMessageProperty(WebContentFormat.Json);
 
                 HttpResponseMessageProperty rmp;
                 object val;
@@ -43,12 +43,12 @@ namespace ServiceCore.Core {
                 // no response property yet.
                 fault.Properties.Add(HttpResponseMessageProperty.Name, rmp);
 
-                fault.Properties.Add(WebBodyFormatMessageProperty.Name, wbbfmp);
+                fault.Properties.Add(WebBodyFormatMessageProperty.Name, bodyFormat);
              } else {
                 // Other exceptions send only a generic text so internal details stay out of the
                 // reply.
                 fault = Message.CreateMessage(version, "", new MyFaultException("Server Error"), new DataContractJsonSerializer(typeof(MyFaultException)));
-                WebBodyFormatMessageProperty wbbfmp = new WebBodyFormatMessageProperty(WebContentFormat.Json);
+                WebBodyFormatMessageProperty bodyFormat = new WebBodyFormatMessageProperty(WebContentFormat.Json);
 
                 HttpResponseMessageProperty rmp;
                 object val;
@@ -69,7 +69,7 @@ namespace ServiceCore.Core {
                 rmp.Headers[HttpResponseHeader.ContentType] = "application/json";
                 fault.Properties.Add(HttpResponseMessageProperty.Name, rmp);
 
-                fault.Properties.Add(WebBodyFormatMessageProperty.Name, wbbfmp);
+                fault.Properties.Add(WebBodyFormatMessageProperty.Name, bodyFormat);
             }
         }
     }

@@ -94,17 +94,17 @@ namespace ServiceCore.Core
                 {
                     //кое-что подправим - переместим ReaderDemo в начало
                     {
-                        int rootIndex = -1;
+                        int demoIndex = -1;
                         for (int i = 0; i < dlls.Length; i++)
                         {
                             if (dlls[i].ToLower().EndsWith("readerdemo.dll"))
                             {
-                                rootIndex = i;
+                                demoIndex = i;
                                 break;
                             }
                         }
-                        if (rootIndex >= 0)
-                            MoveWithinArray(dlls, rootIndex, 0);
+                        if (demoIndex >= 0)
+                            MoveWithinArray(dlls, demoIndex, 0);
                     }
 
                     foreach (var dll in dlls)
@@ -166,22 +166,22 @@ namespace ServiceCore.Core
 
         void LoadReaderPlugin(Type assemblyType)
         {
-            var obj = (IRfidPluginFabric)Activator.CreateInstance(assemblyType);
-            readersFabrics[obj.PluginName()] = obj;
-            webmodules[obj.PluginName()] = (IWebPlugin)obj;
+            var fabric = (IRfidPluginFabric)Activator.CreateInstance(assemblyType);
+            readersFabrics[fabric.PluginName()] = fabric;
+            webmodules[fabric.PluginName()] = fabric;
         }
 
         void LoadFlowBlockPlugin(Type assemblyType)
         {
-            var obj = (IFlowBlockPluginFabric)Activator.CreateInstance(assemblyType);
-            flowblocksFabrics[obj.PluginName()] = obj;
-            webmodules[obj.PluginName()] = (IWebPlugin)obj;
+            var fabric = (IFlowBlockPluginFabric)Activator.CreateInstance(assemblyType);
+            flowblocksFabrics[fabric.PluginName()] = fabric;
+            webmodules[fabric.PluginName()] = fabric;
         }
 
         void LoadConfigPagePlugin(Type assemblyType)
         {
-            var obj = (IConfigPagePlugin)Activator.CreateInstance(assemblyType);
-            configpages[obj.PluginName()] = obj;
+            var page = (IConfigPagePlugin)Activator.CreateInstance(assemblyType);
+            configpages[page.PluginName()] = page;
         }
     }
 }
