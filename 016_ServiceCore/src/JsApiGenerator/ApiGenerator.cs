@@ -700,9 +700,9 @@ api = {
     },".Replace("%name%", Name);
          
          // The success callback is appended after the real parameters, so async wrappers take
-         // (args..., OnSuccsess, before, after, onerror). ToArray().ToList() copies the list so
+         // (args..., OnSuccsess, before, after, onerror). ToList() copies the list so
          // the caller's ParamsNames is left unchanged.
-         var paramlist = ParamsNames.ToArray().ToList(); paramlist.Add("OnSuccsess");
+         var paramlist = ParamsNames.ToList(); paramlist.Add("OnSuccsess");
          string source = tempsource.Replace("%params%", string.Join(", ", paramlist));
          
         //make paramsdict
@@ -743,7 +743,7 @@ api = {
                                %paramsdict%,         
                                before, after, onerror);       
     },".Replace("%name%", Name);
-        var paramlist = ParamsNames.ToArray().ToList(); paramlist.Add("OnSuccsess");
+        var paramlist = ParamsNames.ToList(); paramlist.Add("OnSuccsess");
         string source = tempsource.Replace("%params%", string.Join(", ", paramlist)).Replace("%paramsdict%", string.Join(", ", ParamsNames));
         
         sb.AppendLine(source);
@@ -787,7 +787,7 @@ api = {
                                before, after, onerror);              
     },".Replace("%name%", Name);
 
-            var paramlist = ParamsNames.ToArray().ToList(); paramlist.Add("OnSuccsess");
+            var paramlist = ParamsNames.ToList(); paramlist.Add("OnSuccsess");
             string source = tempsource.Replace("%params%", string.Join(", ", paramlist));
             //make paramsdict
             List<string> ParamsList = new List<string>();

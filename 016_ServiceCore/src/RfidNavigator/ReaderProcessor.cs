@@ -174,8 +174,7 @@ namespace RfidNavigator
         {
             lock (allreaders)
             {
-                var rdr = allsettings[BlockId];
-                return rdr.GetUnderlyingDictClone();
+                return allsettings[BlockId].GetUnderlyingDictClone();
             }
         }
 
@@ -367,8 +366,7 @@ namespace RfidNavigator
             {
                 if (!allreaders.ContainsKey(BlockId))
                     return new List<string>();
-                var rdr = allreaders[BlockId];
-                return rdr.GetLogs();
+                return allreaders[BlockId].GetLogs();
             }
         }
     }

@@ -42,10 +42,8 @@ namespace ServiceCore
 			ServiceCore.Auth.Store.DB.XmlLogin = settings.Get<string>("XmlLogin", "admin");
 			ServiceCore.Auth.Store.DB.XmlPass = settings.Get<string>("XmlPass", "root");
 			string addr = settings.Get<string>("Address", "http://0.0.0.0:8000/");
-            bool StaticFromFs = settings.Get<bool>("StaticInFs", false);
-            string StaticFS = settings.Get<string>("StaticInFsPath", @"..\..\Res\static");
-            ServiceWorkerHost.StaticInFs = StaticFromFs;
-            ServiceWorkerHost.StaticInFsPath = StaticFS;
+            ServiceWorkerHost.StaticInFs = settings.Get<bool>("StaticInFs", false);
+            ServiceWorkerHost.StaticInFsPath = settings.Get<string>("StaticInFsPath", @"..\..\Res\static");
             string serviceName = settings.Get<string>("ServiceName", "WebServiceSelfHosted");
 			string AppId = settings.Get<string>("AppID", "");
 			// Update runs after every key has been read with its default.

@@ -34,9 +34,7 @@ namespace ServiceCore.Auth.Store
             [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
-                var ret = (DateTime.Now - lastAccess).TotalMinutes > CONTEXT_EXPIRED_MINUTES;
-
-                return ret;
+                return (DateTime.Now - lastAccess).TotalMinutes > CONTEXT_EXPIRED_MINUTES;
             }
         }
         #endregion

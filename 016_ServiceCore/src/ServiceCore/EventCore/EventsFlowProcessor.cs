@@ -193,8 +193,7 @@ namespace ServiceCore.EventCore {
         public void AddFlowBlock(int BlockId, Dictionary<string, string> newsettings) {
             lock (allblocks) {
 
-                var dgb = string.Join(",", allblocks.Keys);              
-                Console.WriteLine(dgb);
+                Console.WriteLine(string.Join(",", allblocks.Keys));
 
                 // The duplicate check and the insert happen under one lock, so of two concurrent
                 // adds with one id only the first passes this check.
