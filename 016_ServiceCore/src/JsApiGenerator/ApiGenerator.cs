@@ -463,7 +463,7 @@ api = {
     },";
         #endregion
 
-        static private Assembly pluginAssembly;
+        static private Assembly serviceAssembly;
 
         //wrap js types
         static private string JS_WrapType(string jstypename, string paramName)
@@ -504,10 +504,10 @@ api = {
                 // This is a fallback for collection types that are not List<T> but implement
                 // IList<T>, such as arrays. For example, int[] implements IList<int> and yields
                 // "Number[]". The first matching interface wins.
-                foreach (var cb in jstype.GetInterfaces())
+                foreach (var iface in jstype.GetInterfaces())
                 {
-                    if (cb.IsGenericType && cb.GetGenericTypeDefinition() == typeof(IList<>))
-                        return JS_TypeName(cb.GetGenericArguments()[0]) + "[]";
+                    if (iface.IsGenericType && iface.GetGenericTypeDefinition() == typeof(IList<>))
+                        return JS_TypeName(iface.GetGenericArguments()[0]) + "[]";
                 }
                 // Anything still unmatched is only warned about on the console. The bare CLR name
                 // is emitted so generation can carry on.
@@ -521,7 +521,7 @@ api = {
                 return JS_LocalType(jstype.GetGenericArguments()[0]);
             else if (jstype.IsGenericType && jstype.GetGenericTypeDefinition() == typeof(Nullable<>))
                 return JS_LocalType(jstype.GetGenericArguments()[0]);
-            else if(jstype.Assembly != pluginAssembly &&  !jstype.Assembly.FullName.StartsWith("EntityData"))
+            else if(jstype.Assembly != serviceAssembly &&  !jstype.Assembly.FullName.StartsWith("EntityData"))
                 return null;
             else if (Attribute.GetCustomAttribute(jstype, typeof(DataContractAttribute)) != null)
                 return jstype;
@@ -530,10 +530,10 @@ api = {
                 // Arrays and other IList<T> implementations from the accepted assemblies are
                 // unwrapped to their element type. Otherwise the type itself is returned even
                 // without [DataContract].
-                foreach (var cb in jstype.GetInterfaces())
+                foreach (var iface in jstype.GetInterfaces())
                 {
-                    if (cb.IsGenericType && cb.GetGenericTypeDefinition() == typeof(IList<>))
-                        return JS_LocalType(cb.GetGenericArguments()[0]);
+                    if (iface.IsGenericType && iface.GetGenericTypeDefinition() == typeof(IList<>))
+                        return JS_LocalType(iface.GetGenericArguments()[0]);
                 }
                 return jstype;
             }
@@ -805,7 +805,7 @@ api = {
 
 
        /// <summary>
-       /// This is the entry point. It records the plugin assembly, finds the service contract and
+       /// This is the entry point. It records the service assembly, finds the service contract and
        /// collects every data-contract type reachable from it, then writes the JS in a fixed order.
        /// The typedefs come first, then "api = {" from JS_APIHEAD, then the helper members and one
        /// member per operation, and finally the closing "};" from JS_APITAIL. Every member emitted
@@ -815,7 +815,7 @@ api = {
        {
            // This static field is shared across calls, so generation is not reentrant. Every
            // helper that calls JS_LocalType depends on it.
-           pluginAssembly = asm;
+           serviceAssembly = asm;
            Type serviceType = null;
            HashSet<Type> contractTypes = new HashSet<Type>();
            PrepareTypes(ref serviceType, contractTypes);
@@ -932,7 +932,7 @@ api = {
         {
             try
             {
-                foreach (var type in pluginAssembly.GetTypes())
+                foreach (var type in serviceAssembly.GetTypes())
                 {
                     if (Attribute.GetCustomAttribute(type, typeof(ServiceContractAttribute)) != null)
                         serviceType = type;

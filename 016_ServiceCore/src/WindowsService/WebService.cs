@@ -12,7 +12,7 @@ namespace WindowsService
     public class WebService : ServiceBase
     {
         private Thread bgWork;
-        private ManualResetEvent ev = new ManualResetEvent(false);
+        private ManualResetEvent stopEvent = new ManualResetEvent(false);
         private System.ComponentModel.IContainer components = null;
         private LicenseChecker _licenseChecker;
         public WebService()
@@ -26,7 +26,7 @@ namespace WindowsService
             // Run is expected to return while the service keeps working, and then this thread
             // waits until OnStop signals the event.
             CoreService.Run();
-            ev.WaitOne();
+            stopEvent.WaitOne();
             CoreService.Stop();
             bgWork = null;
         }
@@ -38,14 +38,14 @@ namespace WindowsService
             // because bgWork is cleared only after CoreService.Stop returns.
             if (bgWork != null)
                 return;
-            ev.Reset();
+            stopEvent.Reset();
             bgWork = new Thread(DoInBg);
             bgWork.Start();
         }
         protected override void OnStop()
         {
             // OnStop only signals the event and does not wait for CoreService.Stop to finish.
-            ev.Set();
+            stopEvent.Set();
         }
 
         protected override void Dispose(bool disposing)
