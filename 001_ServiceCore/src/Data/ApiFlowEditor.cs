@@ -1,4 +1,3 @@
-using S = System;
 using System.Runtime.Serialization;
 
 namespace ServiceCore.Data

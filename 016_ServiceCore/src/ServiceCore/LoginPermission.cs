@@ -25,12 +25,12 @@ namespace ServiceCore {
         /// <summary>
         /// A permission without a sub id; SubId is -1 to mark that no sub id applies.
         /// </summary>
-        public LoginPermission(int Check) {
-            Name = ((global::ServiceCore.Auth.Store.Check)Check).ToString();
+        public LoginPermission(int check) {
+            Name = ((Check)check).ToString();
             SubId = -1;
         }
-        public LoginPermission(int Check, int Sub) {
-            Name = ((global::ServiceCore.Auth.Store.Check)Check).ToString();
+        public LoginPermission(int check, int Sub) {
+            Name = ((Check)check).ToString();
             SubId = Sub;
         }
     }
