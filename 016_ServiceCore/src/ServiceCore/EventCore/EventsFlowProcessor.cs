@@ -100,12 +100,12 @@ namespace ServiceCore.EventCore {
                     i.Get<int>("toblock", -1) == link.to.block && i.Get<int>("toin", -1) == link.to.inport) { return i; }
             }
 
-            var L = flowLines.AddNew();
-            L.Set("fromblock", link.from.block);
-            L.Set("fromout", link.from.outport);
-            L.Set("toblock", link.to.block);
-            L.Set("toin", link.to.inport);
-            return L;
+            var row = flowLines.AddNew();
+            row.Set("fromblock", link.from.block);
+            row.Set("fromout", link.from.outport);
+            row.Set("toblock", link.to.block);
+            row.Set("toin", link.to.inport);
+            return row;
         }
         void AddLink(FlowLink link, BRIVONEX.Settings.SettingsArray flowLines) {
             // A link to an unknown block is only logged and not saved.
@@ -129,9 +129,9 @@ namespace ServiceCore.EventCore {
                     link.to.inport,
                     inPorts[link.to.inport]  );
 
-            var L = cfgLink(link, flowLines);
+            var row = cfgLink(link, flowLines);
             // Clears the deleted mark left behind if this link was removed earlier.
-            L.Set("IsDeleted", false);
+            row.Set("IsDeleted", false);
 
 
             alllinks.Add(link);
