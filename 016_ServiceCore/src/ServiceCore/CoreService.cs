@@ -170,18 +170,18 @@ namespace ServiceCore
 
 		static Assembly LoadSubAsm(Assembly pluginAssembly, string path)
 		{
-			byte[] block;
+			byte[] bytes;
 			using (Stream stream = pluginAssembly.GetManifestResourceStream(path))
 			using (var copy = new MemoryStream())
 			{
 				stream.CopyTo(copy);
-				block = copy.ToArray();
+				bytes = copy.ToArray();
 			}
-			Assembly BlockAssembly = Assembly.Load(block);
+			Assembly subAssembly = Assembly.Load(bytes);
 			// Embedded assemblies may carry their own embedded DLLs, so the scan recurses into
 			// each one loaded.
-			LoadSubasms(BlockAssembly);
-			return BlockAssembly;
+			LoadSubasms(subAssembly);
+			return subAssembly;
 		}
 	}
 }
