@@ -174,8 +174,7 @@ namespace RfidNavigator
         {
             lock (allreaders)
             {
-                var rdr = allsettings[BlockId];
-                return rdr.GetUnderlyingDictClone();
+                return allsettings[BlockId].GetUnderlyingDictClone();
             }
         }
 
@@ -316,7 +315,7 @@ namespace RfidNavigator
             lock (rdr)
             {
                 var status = rdr.Status();
-                bool aplive = rdr.IsAlive();
+                bool alive = rdr.IsAlive();
                 if (!rdr.IsEnabled)
                 {
                     if (status != RunStates.Stopped)
@@ -325,7 +324,7 @@ namespace RfidNavigator
                     rdr.OnLog("Reader " + rdr.Caption() + " disabled");
                     return;
                 }
-                if ((status != RunStates.Connected) || !aplive)
+                if ((status != RunStates.Connected) || !alive)
                 {
                     OnLog("Begin reconnect Reader " + rdr.Caption());
                     rdr.ReconnectReader();
@@ -367,8 +366,7 @@ namespace RfidNavigator
             {
                 if (!allreaders.ContainsKey(BlockId))
                     return new List<string>();
-                var rdr = allreaders[BlockId];
-                return rdr.GetLogs();
+                return allreaders[BlockId].GetLogs();
             }
         }
     }

@@ -42,10 +42,8 @@ namespace ServiceCore
 			ServiceCore.Auth.Store.DB.XmlLogin = settings.Get<string>("XmlLogin", "admin");
 			ServiceCore.Auth.Store.DB.XmlPass = settings.Get<string>("XmlPass", "root");
 			string addr = settings.Get<string>("Address", "http://0.0.0.0:8000/");
-            bool StaticFromFs = settings.Get<bool>("StaticInFs", false);
-            string StaticFS = settings.Get<string>("StaticInFsPath", @"..\..\Res\static");
-            ServiceWorkerHost.StaticInFs = StaticFromFs;
-            ServiceWorkerHost.StaticInFsPath = StaticFS;
+            ServiceWorkerHost.StaticInFs = settings.Get<bool>("StaticInFs", false);
+            ServiceWorkerHost.StaticInFsPath = settings.Get<string>("StaticInFsPath", @"..\..\Res\static");
             string serviceName = settings.Get<string>("ServiceName", "WebServiceSelfHosted");
 			string AppId = settings.Get<string>("AppID", "");
 			// Update runs after every key has been read with its default.
@@ -76,7 +74,7 @@ namespace ServiceCore
 			}
 
 
-			PrepreHost(new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/")), new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/") + "api.svc/"));
+			PrepareHost(new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/")), new Uri(settings.Get<string>("Address", "http://0.0.0.0:8000/") + "api.svc/"));
 			host.Open();
 			readers = new RfidNavigator.ReaderProcessor(settings,
 				OnLog, lic.IsLic);
@@ -92,7 +90,7 @@ namespace ServiceCore
 			mainlog.Add(Log);
 		}
 
-		static void PrepreHost(Uri baseAddressStatic, Uri baseAddressDynamic)
+		static void PrepareHost(Uri baseAddressStatic, Uri baseAddressDynamic)
 		{
 
 			Console.WriteLine("Static: " + baseAddressStatic + Environment.NewLine + "Dynamic: " + baseAddressDynamic);
@@ -146,9 +144,9 @@ namespace ServiceCore
 		{
 			// Only the simple name before the first comma is matched, so any version or culture of
 			// an embedded assembly satisfies a request with that name.
-			var aa = args.Name.Split(',')[0];
+			var name = args.Name.Split(',')[0];
 			Assembly found;
-			return resolved.TryGetValue(aa, out found) ? found : null;
+			return resolved.TryGetValue(name, out found) ? found : null;
 		}
 
 		public static void LoadSubasms(Assembly pluginAssembly)
@@ -172,18 +170,18 @@ namespace ServiceCore
 
 		static Assembly LoadSubAsm(Assembly pluginAssembly, string path)
 		{
-			byte[] block;
+			byte[] bytes;
 			using (Stream stream = pluginAssembly.GetManifestResourceStream(path))
 			using (var copy = new MemoryStream())
 			{
 				stream.CopyTo(copy);
-				block = copy.ToArray();
+				bytes = copy.ToArray();
 			}
-			Assembly BlockAssembly = Assembly.Load(block);
+			Assembly subAssembly = Assembly.Load(bytes);
 			// Embedded assemblies may carry their own embedded DLLs, so the scan recurses into
 			// each one loaded.
-			LoadSubasms(BlockAssembly);
-			return BlockAssembly;
+			LoadSubasms(subAssembly);
+			return subAssembly;
 		}
 	}
 }
