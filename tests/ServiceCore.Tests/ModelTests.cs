@@ -25,7 +25,7 @@ public class ModelTests
         ((StorageMappingItemCollection)ws.GetItemCollection(DataSpace.CSSpace)).GenerateViews(errors);
         Assert.Empty(errors);
 
-        // O-C mapping: each conceptual type against its class in 001, properties and navigation properties alike.
+        // O-C mapping: each conceptual type against its class, properties and navigation properties alike.
         var objects = (ObjectItemCollection)ws.GetItemCollection(DataSpace.OSpace);
         foreach (var type in new[] { typeof(auth_Login), typeof(auth_LoginRoles), typeof(auth_RoleType) })
         {

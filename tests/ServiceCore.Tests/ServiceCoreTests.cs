@@ -39,7 +39,7 @@ namespace ServiceCore.Tests
 
                 // StaticInFs serves the page from the source folder, which the build fills with the npm scripts.
                 CoreService.Stop();
-                var page = Path.Combine(h.Root, "016_ServiceCore", "Res", "static");
+                var page = Path.Combine(h.Root, "ServiceCore", "Res", "static");
                 var cfg = Path.Combine(h.Dir, "config.xml");
                 File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("<StaticInFs>False", "<StaticInFs>True").Replace(@"..\..\Res\static", page));
                 h.Start();
