@@ -74,7 +74,7 @@ namespace Impinj.Tests
             var reader = Run("impinj220", x => true, 0, "AutoStopDuration", 200);
 
             Assert.True(WaitFor(() => reader.GetLogs().Any(l => l.EndsWith("] error in reader model"))), "model not refused");
-            Assert.Equal(RunStates.LinkError, reader.Status());
+            Assert.True(WaitFor(() => reader.Status() == RunStates.LinkError), "not LinkError: " + reader.Status());
             Assert.DoesNotContain(printed, p => p.StartsWith("settings applied"));
         }
 
@@ -85,7 +85,7 @@ namespace Impinj.Tests
             var reader = Run("impinj420", x => x == "impinj420" || x == "Sink", 0, "AutoStopDuration", 200);
 
             Assert.True(WaitFor(() => reader.GetLogs().Any(l => l.EndsWith("] not licensed reader 1"))), "serial not refused");
-            Assert.Equal(RunStates.Failed, reader.Status());
+            Assert.True(WaitFor(() => reader.Status() == RunStates.Failed), "not Failed: " + reader.Status());
             Assert.DoesNotContain(printed, p => p.StartsWith("settings applied"));
         }
     }
