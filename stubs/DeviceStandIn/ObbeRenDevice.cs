@@ -1,4 +1,4 @@
-// Stand-in for the ObbeRen UHF reader module (ReaderObbeRen, 011): not its firmware, only a plain
+// Stand-in for the ObbeRen UHF reader module (ReaderObbeRen): not its firmware, only a plain
 // TCP peer on 127.0.0.1 that answers the frames RfidReader sends while it connects, sets up and
 // pulses the relay, and sends one tag report (0x83) per fed tag while inventory runs.
 // Frame: C8 8C | length (2 bytes, big-endian, whole frame) | command | payload | XOR of length,

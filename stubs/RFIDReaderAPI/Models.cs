@@ -1,4 +1,4 @@
-// Stand-in for the Clou RFIDReaderAPI SDK: the types the Clou readers (012, 013) use, with only
+// Stand-in for the Clou RFIDReaderAPI SDK: the types the Clou readers (ReaderClouCL7206C2, ReaderClouCL7206C8) use, with only
 // the members they call. Written from those callers, not from the vendor's SDK.
 using System;
 

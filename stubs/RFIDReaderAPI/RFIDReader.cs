@@ -1,5 +1,5 @@
 // Stand-in for the Clou RFIDReaderAPI SDK: RFIDReader and its command groups, with only the
-// members the Clou readers (012, 013) call. Each connection is a TCP link to the stand-in device
+// members the Clou readers (ReaderClouCL7206C2, ReaderClouCL7206C8) call. Each connection is a TCP link to the stand-in device
 // (stubs/DeviceStandIn, "clou"), which takes one command a line and answers "OK [value]" or
 // "ERR reason"; while inventory runs it also sends "TAG EPC TID ANTENNA RSSI DATA" lines ("-" for
 // none), which come to the reader through IAsynchronousMessage.OutPutTags.
